@@ -7,14 +7,9 @@ using System.Threading.Tasks;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.Shell;
-using NationalInstruments.VI;
 using NationalInstruments.VI.Design;
-using NationalInstruments.VI.SourceModel;
 using NationalInstruments.PanelCommon.SourceModel;
-using NationalInstruments.PanelRuntime;
-using NationalInstruments.SourceModel;
 
 #endregion
 

@@ -4,13 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
-using NationalInstruments;
 using NationalInstruments.CommonModel;
 using NationalInstruments.ComponentEditor.SourceModel;
 using NationalInstruments.Core;
 using NationalInstruments.GTemplateScripting;
 using NationalInstruments.MocCommon.SourceModel;
-using NationalInstruments.NativeTarget.SMModel;
 using NationalInstruments.PanelCommon.SourceModel;
 using NationalInstruments.Shell;
 using NationalInstruments.SourceModel;
@@ -225,7 +223,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 			await ActivityHelpers.ContinueOnUI(COMServerInitializer.LastHost);
 
 			bool success;
-			DataItem parameter = vi.MatchingDataItems(controlName).FirstOrDefault();
+			NationalInstruments.MocCommon.SourceModel.DataItem parameter = vi.MatchingDataItems(controlName).FirstOrDefault();
 			if (parameter != null)
 			{
 				SMPoint terminalHotSpot;

@@ -1,28 +1,11 @@
-using NationalInstruments.Compiler;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.DynamicProperties;
-using NationalInstruments.MocCommon;
 using NationalInstruments.MocCommon.SourceModel;
-using NationalInstruments.ComponentEditor;
-using NationalInstruments.ComponentEditor.CodeGeneration;
 using NationalInstruments.ExecutionFramework;
-using NationalInstruments.ExecutionFramework.ComponentEditor;
-using NationalInstruments.ExecutionFramework.CompilerIntegration;
-using NationalInstruments.GTemplateScripting.Plugin;
 using NationalInstruments.NativeTarget;
 using NationalInstruments.NativeTarget.Runtime;
-using NationalInstruments.PanelCommon;
-using NationalInstruments.PanelRuntime;
-using NationalInstruments.PlatformFramework;
-using NationalInstruments.ReferencedFileHandling;
 using NationalInstruments.SourceModel;
-using NationalInstruments.SourceModel.Envoys;
-using NationalInstruments.TestStandCOM.Plugin;
-using NationalInstruments.Vision.COM.Plugin;
-using NationalInstruments.VI;
-using NationalInstruments.NativeTarget.COMShadowingRuntime;
 using NationalInstruments.VI.Design;
 using NationalInstruments.Shell;
 using System;
@@ -34,8 +17,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using NationalInstruments.DataValues;
 using NationalInstruments.VI.SourceModel;
-using NationalInstruments.VI.RunTimeEnvironment;
-using NationalInstruments.CompilerTypes;
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {
     [ComVisible(true)]
@@ -188,7 +169,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 }
 
                 var i = 0;
-                foreach (DataItem item in vi.GetParameterDataItems())
+                foreach (NationalInstruments.MocCommon.SourceModel.DataItem item in vi.GetParameterDataItems())
                 {
                     var type = item.DataType;
                     var kind = type.GetKind();
@@ -288,7 +269,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
         int _automationCookie;
 
-        internal COMReferenceDataItem(ICompositionHost host, Document document, string name, bool isReadOnly, object currentValue)
+        internal COMReferenceDataItem(ICompositionHost host, Document document, string name, bool isReadOnly, object currentValue = null)
         {
             _host = host;
             _document = document;
@@ -315,7 +296,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             try
 
             {
-                var automationCookie = (int)((Refnum)VIHelper.GetDataItemValue(((VIDocument)_document).VirtualInstrument, Name, isLocalReference: true)).Value;
+                var automationCookie = (int)((Refnum)VIHelper.GetDataItemValue(((VIDocument)_document).VirtualInstrument, Name, getCurrentValue: true)).Value;
                 if (automationCookie == 0)
                 {
                     return null;

@@ -9,7 +9,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
     /// <summary>
     /// Utilities class for the data item objects.
     /// </summary>
-    internal class DataItemUtils
+    internal static class DataItemUtils
     {
         /// <summary>
         /// To Get the LVNXGDataType corresponding to the NIType.
@@ -17,7 +17,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         /// <param name="niTypeKind"> NIType of the given object.</param>
         /// <param name="niTypeName"> NIType Name.</param>
         /// <returns>The LVNXGDataType corresponding to the NIType.</returns>
-        internal static LVNXGDataItemType GetDataItemType(NITypeKind niTypeKind, string niTypeName)
+        internal static LVNXGDataItemType GetDataItemType(this NITypeKind niTypeKind, string niTypeName)
         {
             switch (niTypeKind)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using NationalInstruments.ExecutionFramework;
 using NationalInstruments.NativeTarget;
-using NationalInstruments.NativeTarget.Runtime;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {

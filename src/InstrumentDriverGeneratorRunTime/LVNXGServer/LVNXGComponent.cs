@@ -8,17 +8,9 @@ using NationalInstruments.Composition;
 using NationalInstruments.ComponentEditor.SourceModel;
 using NationalInstruments.Compiler;
 using NationalInstruments.Core;
-using NationalInstruments.Linking;
-using NationalInstruments.MocCommon.Components.Compiler;
-using NationalInstruments.PackageManagement;
-using NationalInstruments.ProjectExplorer;
-using NationalInstruments.ProjectExplorer.Attributes;
 using NationalInstruments.Shell;
 using NationalInstruments.SourceModel;
 using NationalInstruments.SourceModel.Envoys;
-using NationalInstruments.ComponentEditor.PackageBuilder;
-using NationalInstruments.Desktop.SystemModel;
-using NationalInstruments.SourceModel.Persistence;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {

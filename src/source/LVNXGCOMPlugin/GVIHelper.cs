@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
-using NationalInstruments.Compiler;
 using NationalInstruments.Core;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;

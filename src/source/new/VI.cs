@@ -11,30 +11,20 @@ using System.Threading.Tasks;
 using System.ComponentModel.Composition;
 using NationalInstruments.LVNXG.COMServer.Interfaces;
 using NationalInstruments.LVNXG.COMServer.ExternalCode;
-using NationalInstruments.Diagnostics;
 using NationalInstruments.ComponentEditor.SourceModel;
 using NationalInstruments.Compiler;
 using NationalInstruments.NativeTarget;
 using NationalInstruments.NativeTarget.Compiler;
-using NationalInstruments.DynamicProperties;
-using NationalInstruments.Dfir;
 using System.Reflection;
-using NationalInstruments.Compiler.Dependency;
 using NationalInstruments.ExecutionFramework;
 using NationalInstruments.SourceModel;
 using NationalInstruments.CommonModel;
-using NationalInstruments.ExecutionService.Dfir;
 using System.Diagnostics;
-using NationalInstruments.Restricted;
-using NationalInstruments.NativeTarget.Runtime;
-using NationalInstruments.Core.Properties;
-using NationalInstruments.PanelRuntime;
 using System.Windows;
 using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.Composition;
 using NationalInstruments.SourceModel.Envoys;
 using NationalInstruments.LVNXG.COMServer.Interfaces;
-using NationalInstruments.Linking;
 using NationalInstruments.Core;
 using NationalInstruments.LVNXG.COMServer.ExternalCode;
 
@@ -354,7 +344,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
 
 
-        private async Task<Project> GetProjectAsync()
+        private async Task<NationalInstruments.SourceModel.Envoys.Project> GetProjectAsync()
         {
             await ActivityHelpers.ContinueOnUI(_host, "GetProjectAsync");
             return _documentManager.ActiveProject;

@@ -5,10 +5,8 @@ using System.Threading.Tasks;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.PanelCommon.SourceModel;
 using NationalInstruments.Shell;
-using NationalInstruments.SourceModel;
 using NationalInstruments.VI.Design;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces

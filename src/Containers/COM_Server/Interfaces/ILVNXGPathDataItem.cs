@@ -6,12 +6,9 @@ using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
-using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.PanelCommon.SourceModel;
 using NationalInstruments.Shell;
-using NationalInstruments.SourceModel;
 using NationalInstruments.VI.Design;
-using NationalInstruments.VI.SourceModel;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {
@@ -43,7 +40,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         }
 
         internal PathDataItem(ICompositionHost host, Document document, string name, bool isReadOnly, bool getCurrentValue,
-            NIPath currentValue)
+            NIPath currentValue = null)
         {
             _host = host;
             _document = document;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
-using NationalInstruments.Shell;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {

@@ -12,10 +12,7 @@ using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
-using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.PanelCommon.SourceModel;
-using NationalInstruments.Shell;
-using NationalInstruments.SourceModel;
 using NationalInstruments.VI.Design;
 using NationalInstruments.VI.SourceModel;
 
@@ -167,7 +164,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             await this._host.ContinueOnUI("Init");
             Array array = null;
             VirtualInstrument vi = ((VIDocument)this._document).VirtualInstrument;
-            DataItem singleDataItem = vi.MatchingDataItems(this.Name).FirstOrDefault<DataItem>();
+            NationalInstruments.MocCommon.SourceModel.DataItem singleDataItem = vi.MatchingDataItems(this.Name).FirstOrDefault<NationalInstruments.MocCommon.SourceModel.DataItem>();
             ClusterFieldCollection temp = null;
             if (!hasData)
             {

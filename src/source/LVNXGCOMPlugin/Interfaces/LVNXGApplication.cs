@@ -9,7 +9,6 @@ using System.Xml.XPath;
 using NationalInstruments.Compiler;
 using NationalInstruments.Core;
 using NationalInstruments.LVNXG.COMServer.ExternalCode;
-using NationalInstruments.VI;
 
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces

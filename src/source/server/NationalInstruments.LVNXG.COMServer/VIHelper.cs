@@ -8,28 +8,25 @@ using System.Linq;
 using System.Threading.Tasks;
 using NationalInstruments.Compiler;
 using NationalInstruments.Composition;
-using NationalInstruments.ComponentEditor.SourceModel;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
 using NationalInstruments.ExecutionFramework;
 using NationalInstruments.LVNXG.COMServer.Interfaces;
-using NationalInstruments.MocCommon;
-using NationalInstruments.MocCommon.Design;
 using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.NativeTarget;
 using NationalInstruments.Shell;
 using NationalInstruments.SourceModel;
 using NationalInstruments.SourceModel.Envoys;
 using NationalInstruments.VI.Design;
-using NationalInstruments.VI.SourceModel;
+using DataItem = NationalInstruments.MocCommon.SourceModel.DataItem;
 
 namespace NationalInstruments.LVNXG.COMServer
 {
     /// <summary>
     /// For internal use only
     /// </summary>
-    internal class VIHelper
+    internal static class VIHelper
     {
         #region public or internal members
 
@@ -39,7 +36,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// <param name="documentManager"></param>
         /// <param name="viQualifiedName"></param>
         /// <returns></returns>
-        public static Envoy GetReferencingFileEnvoy(IDocumentManager documentManager, QualifiedName viQualifiedName)
+        public static Envoy GetReferencingFileEnvoy(this IDocumentManager documentManager, QualifiedName viQualifiedName)
         {
             if (documentManager == null)
             {
@@ -79,7 +76,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// </summary>
         /// <param name="envoy"></param>
         /// <returns></returns>
-        internal static bool IsReferencedFileLoaded(Envoy envoy)
+        internal static bool IsReferencedFileLoaded(this Envoy envoy)
         {
             if (envoy == null)
             {
@@ -96,7 +93,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// <param name="documentManager"></param>
         /// <param name="viQualifiedName"></param>
         /// <returns></returns>
-        internal static async Task<Envoy> LoadEnvoyAsync(IDocumentManager documentManager, QualifiedName viQualifiedName)
+        internal static async Task<Envoy> LoadEnvoyAsync(this IDocumentManager documentManager, QualifiedName viQualifiedName)
         {
             var referencedFileServiceEnvoy = GetReferencingFileEnvoy(documentManager, viQualifiedName);
             if (referencedFileServiceEnvoy == null)
@@ -133,7 +130,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// </summary>
         /// <param name="viEnvoy"></param>
         /// <returns></returns>
-        internal static async Task WaitForVIToCompileAsync(Envoy viEnvoy)
+        internal static async Task WaitForVIToCompileAsync(this Envoy viEnvoy)
         {
             try
             {
@@ -818,7 +815,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// </summary>
         /// <param name="targetName">the name of the target</param>
         /// <returns>the trimmed target name</returns>
-        internal static string TrimInteractive(string targetName)
+        internal static string TrimInteractive(this string targetName)
         {
             int addressEndIndex = targetName.IndexOf("-", StringComparison.Ordinal);               
             return addressEndIndex <= 0 ? targetName : targetName.Substring(0, addressEndIndex).TrimEnd();
@@ -828,7 +825,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// starts running the given function, which MUST BE the VI interface that was passed to Prepare().
         /// Waits until the function is in the Running sub-state of Idle. Begins execution in current project.
         /// </summary>
-        internal static async Task<bool> RunAsync(FunctionDefinition function, Dictionary<string, object> inputValues, bool breakonEntry, string componentName, string viFullDisplayName)
+        internal static async Task<bool> RunAsync(this FunctionDefinition function, Dictionary<string, object> inputValues, bool breakonEntry, string componentName, string viFullDisplayName)
         {
             var result = BeginRunCoreAsync(function, ExecutionValueUpdates.Update, breakonEntry, inputValues).Result;
             //wait for VI to finish
@@ -1075,7 +1072,7 @@ namespace NationalInstruments.LVNXG.COMServer
             }
         }
 
-        internal static IFunctionExecutionService GetExecutionService(Definition definition)
+        internal static IFunctionExecutionService GetExecutionService(this Definition definition)
         {
             return GetExecutionService(definition.ReferencingEnvoy);
         }
@@ -1084,7 +1081,7 @@ namespace NationalInstruments.LVNXG.COMServer
         /// Deploy VI
         /// </summary>
         /// <param name="envoy"></param>
-        internal static async Task DeployAsync(Envoy envoy)
+        internal static async Task DeployAsync(this Envoy envoy)
         {
             await PrepareForInteractiveRunAsync(envoy);
             await CompileAsync(envoy);

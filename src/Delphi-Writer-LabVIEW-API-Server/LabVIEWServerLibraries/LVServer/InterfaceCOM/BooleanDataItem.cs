@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
-using NationalInstruments.SourceModel.Persistence;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {

@@ -9,7 +9,6 @@ using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
 using NationalInstruments.DataValues;
 using NationalInstruments.Shell;
-using NationalInstruments.SourceModel.Persistence;
 using NationalInstruments.VI.Design;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using NationalInstruments.Composition;
 using NationalInstruments.Core;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces

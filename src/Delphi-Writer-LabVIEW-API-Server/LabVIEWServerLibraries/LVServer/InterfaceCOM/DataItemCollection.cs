@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
-using NationalInstruments.NativeTarget;
 using NationalInstruments.Shell;
-using NationalInstruments.SourceModel.Persistence;
 using NationalInstruments.VI.Design;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces

@@ -3,14 +3,9 @@ using System.Runtime.InteropServices;
 
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
-using NationalInstruments.LabVIEW.VI.Modeling;
-using NationalInstruments.ComponentEditor.Dataflow.Modeling;
-using NationalInstruments.ComponentEditor.SourceModel;
 
 using NationalInstruments.SourceModel.Envoys;
-using NationalInstruments.SourceModel;
 using NationalInstruments.Shell;
-using NationalInstruments.ComponentEditor.CompilationLibrary;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces
 {

@@ -6,17 +6,10 @@ using System.Threading.Tasks;
 
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
-using NationalInstruments.LabVIEW.VI.Modeling;
 using NationalInstruments.Shell;
-using NationalInstruments.ComponentEditor.SourceModel;
 
-using NationalInstruments.Linking;
-using NationalInstruments.MocCommon.Modeling;
 
 using NationalInstruments.SourceModel.Envoys;
-using NationalInstruments.SourceModel;
-using NationalInstruments.Tasks;
-using NationalInstruments.LabVIEW.VIAuthoring;
 using System.IO;
 
 namespace NationalInstruments.LVNXG.COMServer.Interfaces

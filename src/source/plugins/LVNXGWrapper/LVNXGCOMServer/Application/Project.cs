@@ -6,10 +6,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.Threading.Tasks;
-    using NationalInstruments.ComponentEditor.SourceModel;
     using NationalInstruments.Composition;
     using NationalInstruments.Core;
-    using NationalInstruments.Linking;
     using NationalInstruments.LVNXG.COMServer.ExternalCode;
     using NationalInstruments.Shell;
     using NationalInstruments.SourceModel;

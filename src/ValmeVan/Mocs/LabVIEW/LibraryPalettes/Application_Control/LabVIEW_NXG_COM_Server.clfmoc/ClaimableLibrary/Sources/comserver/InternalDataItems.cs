@@ -7,10 +7,7 @@ using NationalInstruments.Composition;
 using NationalInstruments.Shell;
 using NationalInstruments.Core;
 using NationalInstruments.VI.Design;
-using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.DataTypes;
-using NationalInstruments.NativeTarget;
-using NationalInstruments.VI.SourceModel;
 using NationalInstruments.DataValues;
 using NationalInstruments.PanelCommon.SourceModel;
 

@@ -1,0 +1,1 @@
+namespace NationalInstruments { internal static class StandInMarker { } }
