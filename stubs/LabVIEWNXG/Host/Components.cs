@@ -203,7 +203,6 @@ namespace NationalInstruments.ComponentEditor.SourceModel
         private readonly List<HomePackage> _dependencies = new List<HomePackage>();
         private string _defaultConfigurationName;
         private bool _changed;
-        private int _scriptingLocks;
 
         private ComponentDefinition(Envoy envoy)
         {
@@ -368,14 +367,13 @@ namespace NationalInstruments.ComponentEditor.SourceModel
             return envoy;
         }
 
+        // Scripting changes are made at once (no background edits to hold off).
         public void LockForScripting()
         {
-            _scriptingLocks++;
         }
 
         public void UnlockForScripting()
         {
-            _scriptingLocks--;
         }
 
         internal void SaveIfChanged()

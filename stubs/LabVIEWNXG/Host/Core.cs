@@ -101,8 +101,6 @@ namespace NationalInstruments.Core
     {
         private readonly TaskCompletionSource<bool> _finished = new TaskCompletionSource<bool>();
 
-        public bool IsFinished => _finished.Task.IsCompleted;
-
         public void MarkFinished()
         {
             _finished.TrySetResult(true);
@@ -171,8 +169,6 @@ namespace NationalInstruments.Core
 
         public bool IsSingle => _identifiers.Length == 1;
 
-        public bool IsEmpty => _identifiers.Length == 0;
-
         public string Last => _identifiers.LastOrDefault();
 
         public QualifiedName RemoveIdentifiers(int start, int count)
@@ -181,8 +177,6 @@ namespace NationalInstruments.Core
             list.RemoveRange(Math.Min(start, list.Count), Math.Max(0, Math.Min(count, list.Count - start)));
             return new QualifiedName(list);
         }
-
-        public QualifiedName Append(string identifier) => new QualifiedName(_identifiers.Concat(new[] { identifier }));
 
         public bool MatchesAllOrEndingSegmentOf(QualifiedName other)
         {

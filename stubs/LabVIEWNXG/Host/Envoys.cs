@@ -447,7 +447,7 @@ namespace NationalInstruments.SourceModel.Envoys
 
         internal static Project Load(string path, CompositionHost host)
         {
-            var project = new Project(System.IO.Path.GetFullPath(path), host);
+            var project = new Project(path, host);
             foreach (var target in XDocument.Load(path).Root.Elements("Target"))
             {
                 var keywords = ((string)target.Attribute("Keywords") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -462,7 +462,7 @@ namespace NationalInstruments.SourceModel.Envoys
 
         internal static Project CreateNew(string path, CompositionHost host)
         {
-            var project = new Project(string.IsNullOrEmpty(path) ? null : System.IO.Path.GetFullPath(path), host);
+            var project = new Project(path, host);
             project.AddTarget("DevSystem", "DevSystem", new[] { "NativeTarget", "DevSystem" });
             return project;
         }

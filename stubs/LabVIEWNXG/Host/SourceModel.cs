@@ -114,8 +114,6 @@ namespace NationalInstruments.SourceModel
         }
 
         public Envoy Envoy { get; }
-
-        public string StoragePath => Envoy.GetFilePath();
     }
 
     public interface IQueryService

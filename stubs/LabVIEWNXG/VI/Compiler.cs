@@ -12,18 +12,14 @@ using NationalInstruments.VI.SourceModel;
 
 namespace NationalInstruments.Compiler
 {
-    public enum MessageSeverity { Error, Warning, Information }
+    public enum MessageSeverity { Error, Warning }
 
     public class CompileCanceledException : Exception
     {
         public CompileCanceledException() : base("The compile was canceled.") { }
     }
 
-    public class CompileCancellationToken
-    {
-        public bool IsCancellationRequested { get; private set; }
-        public void Cancel() => IsCancellationRequested = true;
-    }
+    public class CompileCancellationToken { }
 
     public struct SemanticRevisionId
     {
@@ -52,10 +48,6 @@ namespace NationalInstruments.Compiler
         // Compiles at once: the signature of the VI, with its connector pane checksum, goes into its project's cache.
         public void AsynchronousCompile(object buildSpec, Envoy envoy, CompileCancellationToken cancellationToken, ProgressToken progressToken)
         {
-            if (cancellationToken?.IsCancellationRequested == true)
-            {
-                throw new CompileCanceledException();
-            }
             var vi = (VirtualInstrument)envoy.ReferenceDefinition;
             _revision++;
             PersistentCache.For(envoy.Project)[DefaultSpecAndQName] = new SignatureCacheEntry(new NativeCompileSignature(vi.ConnectorPane.ComputeChecksum()));

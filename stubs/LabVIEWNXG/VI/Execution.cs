@@ -21,7 +21,6 @@ namespace NationalInstruments.ExecutionFramework
     {
         bool IsIdle();
         bool IsRunningTopLevel();
-        bool IsPaused();
         bool IsReserved();
     }
 
@@ -86,7 +85,6 @@ namespace NationalInstruments.ExecutionFramework
         private SimpleExecutionState(string name) { _name = name; }
         public bool IsIdle() => this == Idle;
         public bool IsRunningTopLevel() => this == Running;
-        public bool IsPaused() => this == Paused;
         public bool IsReserved() => this == Reserved;
         public override string ToString() => _name;
     }
@@ -113,7 +111,6 @@ namespace NationalInstruments.ExecutionFramework
     {
         internal PanelExecutionWindow(ITopLevelExecutable executable) { ExecutableFunction = executable; }
         public ITopLevelExecutable ExecutableFunction { get; }
-        public bool IsOpen => System.Windows.Application.Current?.Windows.Contains(this) == true;
         public void CloseWhenPossible() => System.Windows.Application.Current?.Windows.Remove(this);
     }
 }

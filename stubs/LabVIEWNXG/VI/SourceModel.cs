@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using NationalInstruments.CommonModel;
 using NationalInstruments.Core;
 using NationalInstruments.DataTypes;
+using NationalInstruments.DataValues;
 using NationalInstruments.PanelCommon.SourceModel;
 using NationalInstruments.SourceModel;
 using NationalInstruments.VI.SourceModel;
@@ -54,11 +55,14 @@ namespace NationalInstruments.MocCommon.SourceModel
         public string Name { get; }
     }
 
-    // The values of a function's data items, keyed by compiled name.
+    // The values of a function's data items, keyed by compiled name; a value is kept converted to its data item's type.
     public class FunctionDataSet
     {
+        private readonly FunctionDefinition _owner;
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public event Action<string> PropertyValueChanged;
+
+        internal FunctionDataSet(FunctionDefinition owner) { _owner = owner; }
 
         public object GetPropertyValue(string compiledName)
         {
@@ -67,6 +71,11 @@ namespace NationalInstruments.MocCommon.SourceModel
 
         public void SetPropertyValue(string compiledName, object value)
         {
+            var item = _owner.DataItems.FirstOrDefault(d => d.CompiledName == compiledName) ?? throw new ArgumentException("No data item with the compiled name " + compiledName);
+            if (value != null && !DataServices.TryConvertData(value, item.DataType, out value))
+            {
+                throw new ArgumentException($"The value does not fit {item.Name}, of type {item.DataType}.");
+            }
             _values[compiledName] = value;
             PropertyValueChanged?.Invoke(compiledName);
         }
@@ -74,9 +83,15 @@ namespace NationalInstruments.MocCommon.SourceModel
 
     public class FunctionDefinition : Definition, IDataItemOwner
     {
-        private readonly FunctionDataSet _defaultDataSet = new FunctionDataSet();
-        private readonly FunctionDataSet _currentDataSet = new FunctionDataSet();
+        private readonly FunctionDataSet _defaultDataSet;
+        private readonly FunctionDataSet _currentDataSet;
         private int _nextId;
+
+        public FunctionDefinition()
+        {
+            _defaultDataSet = new FunctionDataSet(this);
+            _currentDataSet = new FunctionDataSet(this);
+        }
 
         internal readonly List<DataItem> DataItems = new List<DataItem>();
         public ConnectorPane ConnectorPane { get; } = new ConnectorPane();
@@ -94,15 +109,16 @@ namespace NationalInstruments.MocCommon.SourceModel
         {
             var item = new DataItem(this, UniqueName(name), type, isIndicator, "dataItem" + _nextId++);
             DataItems.Add(item);
-            _defaultDataSet.SetPropertyValue(item.CompiledName, defaultValue ?? type.DefaultValue());
-            _currentDataSet.SetPropertyValue(item.CompiledName, defaultValue ?? type.DefaultValue());
+            defaultValue = defaultValue ?? type.DefaultValue();
+            _defaultDataSet.SetPropertyValue(item.CompiledName, defaultValue);
+            _currentDataSet.SetPropertyValue(item.CompiledName, defaultValue);
             return item;
         }
 
-        internal string UniqueName(string name)
+        internal string UniqueName(string name, DataItem except = null)
         {
             var unique = name;
-            for (int i = 2; DataItems.Any(d => d.Name == unique); i++)
+            for (int i = 2; DataItems.Any(d => d.Name == unique && d != except); i++)
             {
                 unique = name + " " + i;
             }
@@ -238,7 +254,7 @@ namespace NationalInstruments.MocCommon.SourceModel
         internal int ComputeChecksum()
         {
             uint hash = 2166136261;
-            foreach (var terminal in ConnectedTerminals)
+            foreach (var terminal in ConnectedTerminals.OrderBy(t => t.Side).ThenBy(t => t.Hotspot.Y))
             {
                 var item = terminal.Parameter.Element as DataItem;
                 var text = $"{terminal.Side}@{terminal.Hotspot}:{terminal.Parameter.Name}:{item?.DataType}:{terminal.Parameter.CallDirection}:{item?.CallUsage};";
@@ -375,7 +391,7 @@ namespace NationalInstruments.MocCommon.SourceModel
             set
             {
                 var owner = (VirtualInstrument)DataItem.Owner;
-                var name = owner.UniqueName(value);
+                var name = owner.UniqueName(value, DataItem);
                 owner.RenameWires(DataItem.Name, name);
                 DataItem.Name = name;
             }

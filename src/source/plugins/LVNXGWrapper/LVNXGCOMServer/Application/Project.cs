@@ -209,6 +209,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             await ActivityHelpers.ContinueOnBackground(COMServerInitializer.LastHost, originalPriorityToken);
 
             this.DocumentManager = documentManager;
+            _Project = documentManager.ActiveProject;
             return true;
         }
 

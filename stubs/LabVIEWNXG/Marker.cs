@@ -1,1 +1,0 @@
-namespace NationalInstruments { internal static class StandInMarker { } }
