@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using NationalInstruments.Composition;
 using NationalInstruments.LVNXG.COMServer.ExternalCode;
@@ -43,6 +44,50 @@ internal static class Program
         var plugins = app.GetPlugins();
         Console.WriteLine("TestStand: " + plugins.GetTestStandNXGCOMPlugin());
         Console.WriteLine("Vision:    " + plugins.GetVisionNXGCOMPlugin());
+
+        // The sample project (copied beside the example by its build): its items, then a VI run with the client's inputs.
+        var project = app.OpenProject(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleProject", "Sample.lvproject"));
+        Console.WriteLine("Project:   " + project.Name);
+        var items = project.GetProjectItems();
+        for (int i = 0; i < items.Count; i++)
+        {
+            var item = items.GetItem(i);
+            Console.WriteLine($"  {item.Type,-9} {item.URLAbsQualifiedName} on {item.TargetName}");
+        }
+
+        var vi = project.GetVI("Sample.lvproject::DevSystem::Library.gcomp::Echo.gvi");
+        var inputs = vi.GetInputDataItemCollection();
+        ((ILVNXGNumberDataItem)inputs.GetNthSubPropertyByName("Number")).SetDouble(42.5);
+        ((ILVNXGNumberDataItem)inputs.GetNthSubPropertyByName("Count")).SetInt64(7);
+        ((ILVNXGStringDataItem)inputs.GetNthSubPropertyByName("Text")).SetStringValue("from the client");
+        ((ILVNXGArrayDataItem)inputs.GetNthSubPropertyByName("Values")).SetDoubleArray(new[] { 1.25, 2.5, 3.75 });
+        var outputs = vi.ExecuteVI(inputs, default(LVNXGShowFrontPanelOptions), false);
+        Console.WriteLine("Executed " + vi.Name + ":");
+        for (int i = 0; i < outputs.NumItems; i++)
+        {
+            Console.WriteLine($"  {outputs.GetNthSubPropertyName(i)} = {Show(outputs.GetNthSubProperty(i))}");
+        }
+        vi.CleanupRuntimeReferences();
         return 0;
+    }
+
+    private static string Show(ILVNXGDataItem item)
+    {
+        switch (item)
+        {
+            case ILVNXGNumberDataItem number:
+                return number.GetDouble().ToString(System.Globalization.CultureInfo.InvariantCulture);
+            case ILVNXGBooleanDataItem boolean:
+                return boolean.GetBooleanValue().ToString();
+            case ILVNXGStringDataItem text:
+                return text.GetStringValue();
+            case ILVNXGEnumDataItem enumeration:
+                enumeration.GetEnumValues(out string[] names);
+                return names[enumeration.GetEnumValue()];
+            case ILVNXGArrayDataItem array:
+                return "[" + string.Join(", ", array.GetDoubleArray()) + "]";
+            default:
+                return item.DataItemType.ToString();
+        }
     }
 }

@@ -64,6 +64,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
     [ComVisible(true), Guid(VI.InterfaceId), InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface ILVNXGVI
     {
+        string TargetName { get; }
+        string Name { get; set; }
+        void CleanupRuntimeReferences();
         string Path { get; }
         string Description { get; }
         int Checksum { get; }
