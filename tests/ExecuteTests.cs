@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using NationalInstruments.Composition;
+using NationalInstruments.ExecutionFramework;
+using NationalInstruments.LVNXG.COMServer.Interfaces;
+using NationalInstruments.NativeTarget;
+using NationalInstruments.NativeTarget.Runtime;
+using NationalInstruments.Shell;
+using NationalInstruments.VI.Design;
+using Xunit;
+
+namespace NationalInstruments.LVNXG.COMServer.Tests
+{
+    [Collection("COM server")]
+    public class ExecuteTests
+    {
+        // The stand-in diagram wires each indicator to a control; the run converts the value to the indicator's type.
+        private const string Echo =
+            "<DataItem Name=\"Count\" Type=\"Int32\" Direction=\"Input\" Usage=\"Required\" Default=\"1\" Description=\"\"/>" +
+            "<DataItem Name=\"Text\" Type=\"String\" Direction=\"Input\" Usage=\"Optional\" Default=\"a\" Description=\"\"/>" +
+            "<DataItem Name=\"Flag\" Type=\"Boolean\" Direction=\"Input\" Usage=\"Optional\" Default=\"false\" Description=\"\"/>" +
+            "<DataItem Name=\"Values\" Type=\"Array&lt;Double&gt;\" Direction=\"Input\" Usage=\"Optional\" Default=\"[]\" Description=\"\"/>" +
+            "<DataItem Name=\"Count as Double\" Type=\"Double\" Direction=\"Output\" Usage=\"Required\" Default=\"0\" Description=\"\" Wire=\"Count\"/>" +
+            "<DataItem Name=\"Text out\" Type=\"String\" Direction=\"Output\" Usage=\"Required\" Default=\"\" Description=\"\" Wire=\"Text\"/>" +
+            "<DataItem Name=\"Flag out\" Type=\"Boolean\" Direction=\"Output\" Usage=\"Required\" Default=\"false\" Description=\"\" Wire=\"Flag\"/>" +
+            "<DataItem Name=\"Values as Int32\" Type=\"Array&lt;Int32&gt;\" Direction=\"Output\" Usage=\"Required\" Default=\"[]\" Description=\"\" Wire=\"Values\"/>";
+
+        private const string Points =
+            "<DataItem Name=\"Points\" Type=\"Array&lt;Cluster(x:Double,y:Double)&gt;\" Direction=\"Input\" Usage=\"Required\" Default=\"[{x:1,y:2}]\" Description=\"\"/>" +
+            "<DataItem Name=\"Points out\" Type=\"Array&lt;Cluster(x:Double,y:Double)&gt;\" Direction=\"Output\" Usage=\"Required\" Default=\"[]\" Description=\"\" Wire=\"Points\"/>";
+
+        private const string NonReentrant = "Reentrancy=\"NonReentrant\" RunInWindow=\"false\"";
+        private static readonly LVNXGShowFrontPanelOptions NoPanel = default(LVNXGShowFrontPanelOptions);
+        private readonly ComServerFixture _fixture;
+
+        public ExecuteTests(ComServerFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        private static NativeRuntimeExecutionLibrary Runtime => (NativeRuntimeExecutionLibrary)NativeExecutionLibrary.Instance;
+
+        // A new project holding the VI `name` with the given body and attributes, opened by the client by its absolute qualified name.
+        private ILVNXGVI Open(string name, string body, string attributes, out string projectPath)
+        {
+            projectPath = ComServerFixture.WriteProject(string.Empty, (name, body));
+            string file = Path.Combine(Path.GetDirectoryName(projectPath), "Library", name);
+            File.WriteAllText(file, File.ReadAllText(file).Replace(NonReentrant, attributes));
+            return _fixture.Application.OpenProject(projectPath).GetVI("Test.lvproject::DevSystem::Library.gcomp::" + name);
+        }
+
+        private ICompositionHost ProjectHost(string projectPath) => _fixture.Host.GetSharedExportedValue<ICompositionHostManager>().Hosts
+            .First(h => !h.IsDisposed && h.GetSharedExportedValue<IDocumentManager>().ActiveProjectStoragePath == projectPath);
+
+        private ITopLevelExecutable Executable(string projectPath, string name) => ProjectHost(projectPath).GetSharedExportedValue<IDocumentManager>()
+            .OpenDocuments.OfType<VIDocument>().First(d => d.Envoy.Name.ToUserVisibleString() == name).GetExecutableFunction(null);
+
+        private static ILVNXGDataItemCollection SetEchoInputs(ILVNXGVI vi, int count, string text, bool flag, double[] values)
+        {
+            var inputs = vi.GetInputDataItemCollection();
+            ((ILVNXGNumberDataItem)inputs.GetNthSubPropertyByName("Count")).SetInt64(count);
+            ((ILVNXGStringDataItem)inputs.GetNthSubPropertyByName("Text")).SetStringValue(text);
+            ((ILVNXGBooleanDataItem)inputs.GetNthSubPropertyByName("Flag")).SetBooleanValue(flag);
+            ((ILVNXGArrayDataItem)inputs.GetNthSubPropertyByName("Values")).SetDoubleArray(values);
+            return inputs;
+        }
+
+        private static void AssertEchoOutputs(ILVNXGDataItemCollection outputs, int count, string text, bool flag, long[] rounded)
+        {
+            Assert.Equal(new[] { "Count as Double", "Text out", "Flag out", "Values as Int32" }, Enumerable.Range(0, outputs.NumItems).Select(outputs.GetNthSubPropertyName));
+            Assert.Equal(count, ((ILVNXGNumberDataItem)outputs.GetNthSubPropertyByName("Count as Double")).GetDouble());
+            Assert.Equal(text, ((ILVNXGStringDataItem)outputs.GetNthSubPropertyByName("Text out")).GetStringValue());
+            Assert.Equal(flag, ((ILVNXGBooleanDataItem)outputs.GetNthSubPropertyByName("Flag out")).GetBooleanValue());
+            Assert.Equal(rounded, ((ILVNXGArrayDataItem)outputs.GetNthSubPropertyByName("Values as Int32")).GetInt64Array());
+        }
+
+        private static void AssertOpenReferences(int components, int vis)
+        {
+            Assert.Equal(components, Runtime.OpenComponentReferenceCount);
+            Assert.Equal(vis, Runtime.OpenVIReferenceCount);
+        }
+
+        [Fact]
+        public void ExecuteVIRunsTheVIWithTheClientsInputsAndGivesItsIndicatorsReadOnly()
+        {
+            var vi = Open("Echo.gvi", Echo, NonReentrant, out _);
+            var outputs = vi.ExecuteVI(SetEchoInputs(vi, 7, "from the client", true, new[] { 1.4, 2.6 }), NoPanel, false);
+            AssertEchoOutputs(outputs, 7, "from the client", true, new long[] { 1, 3 });
+            Assert.Throws<InvalidOperationException>(() => ((ILVNXGStringDataItem)outputs.GetNthSubPropertyByName("Text out")).SetStringValue("no"));
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
+        public void ANonReentrantRunWaitsWhileTheVIsNamedMutexIsHeldElsewhere()
+        {
+            var vi = Open("Locked.gvi", Echo, NonReentrant, out _);
+            var inputs = SetEchoInputs(vi, 2, "after", false, new double[0]);
+            using (var mutex = new Mutex(true, "Test.lvproject::DevSystem::Library.gcomp::Locked.gvi"))
+            {
+                var run = Task.Run(() => vi.ExecuteVI(inputs, NoPanel, false));
+                Assert.False(run.Wait(300));
+                mutex.ReleaseMutex();
+                Assert.True(run.Wait(10000));
+                AssertEchoOutputs(run.Result, 2, "after", false, new long[0]);
+            }
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
+        public void AReentrantVIRunsThroughOneScriptedCallerVIReusedOnTheNextRunWithItsOwnReferences()
+        {
+            int components = Runtime.OpenComponentReferenceCount, vis = Runtime.OpenVIReferenceCount;
+            var vi = Open("Clone.gvi", Echo, "Reentrancy=\"PreallocatedClone\" RunInWindow=\"false\"", out string projectPath);
+            AssertEchoOutputs(vi.ExecuteVI(SetEchoInputs(vi, 3, "first", true, new[] { 0.6 }), NoPanel, false), 3, "first", true, new long[] { 1 });
+            AssertEchoOutputs(vi.ExecuteVI(SetEchoInputs(vi, 4, "second", false, new[] { 5.2, 6.7 }), NoPanel, false), 4, "second", false, new long[] { 5, 7 });
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(Path.GetDirectoryName(projectPath), "Library"), "*.gvi").Length);
+            AssertOpenReferences(components + 1, vis + 1);
+            vi.CleanupRuntimeReferences();
+            AssertOpenReferences(components, vis);
+        }
+
+        [Fact]
+        public void AnInputValueThatDoesNotFitItsControlGivesTheCodesError()
+        {
+            var vi = Open("Points.gvi", Points, NonReentrant, out _);
+            var inputs = vi.GetInputDataItemCollection();
+            var points = (ILVNXGArrayDataItem)inputs.GetNthSubPropertyByName("Points");
+            points.Type = LVNXGArrayType.Double;
+            points.SetDoubleArray(new[] { 1.0, 2.0 });
+            var error = Assert.Throws<InvalidOperationException>(() => vi.ExecuteVI(inputs, NoPanel, false));
+            Assert.Equal("Error thrown in ExecuteVI - The elements of the input array must be clusters, similar to the control to be set.", error.Message);
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
+        public void TheRunsNativeReferencesAreClosedByCleanupByDisposeAndWhenTheProjectCloses()
+        {
+            int components = Runtime.OpenComponentReferenceCount, vis = Runtime.OpenVIReferenceCount;
+            var first = Open("Refs.gvi", Echo, NonReentrant, out string projectPath);
+            var project = _fixture.Application.OpenProject(projectPath);
+            ILVNXGVI Run(ILVNXGVI vi)
+            {
+                vi.ExecuteVI(vi.GetInputDataItemCollection(), NoPanel, false);
+                vi.ExecuteVI(vi.GetInputDataItemCollection(), NoPanel, false);
+                AssertOpenReferences(components + 1, vis + 1);
+                return vi;
+            }
+
+            Run(first).CleanupRuntimeReferences();
+            AssertOpenReferences(components, vis);
+            ((IDisposable)Run(project.GetVI("Test.lvproject::DevSystem::Library.gcomp::Refs.gvi"))).Dispose();
+            AssertOpenReferences(components, vis);
+            Run(project.GetVI("Test.lvproject::DevSystem::Library.gcomp::Refs.gvi"));
+            ((DocumentManager)ProjectHost(projectPath).GetSharedExportedValue<IDocumentManager>()).CloseProject();
+            AssertOpenReferences(components, vis);
+        }
+
+        [Fact]
+        public void BreakOnEntryPausesTheRunBeforeItComputesTheIndicators()
+        {
+            var vi = Open("Break.gvi", Echo, NonReentrant, out string projectPath);
+            var states = new List<string>();
+            Executable(projectPath, "Break.gvi").CurrentSimpleExecutionStateChanged += (s, a) => states.Add(a.NewExecutionState.ToString());
+            AssertEchoOutputs(vi.ExecuteVI(SetEchoInputs(vi, 5, "paused", true, new double[0]), NoPanel, true), 5, "paused", true, new long[0]);
+            Assert.Equal(new[] { "RunningTopLevel", "Paused", "RunningTopLevel", "Reserved", "Idle" }, states);
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
+        public void TheWindowOfAVIThatRunsInAWindowIsClosedAfterTheRun()
+        {
+            var vi = Open("Window.gvi", Echo, "Reentrancy=\"NonReentrant\" RunInWindow=\"true\"", out string projectPath);
+            var executable = Executable(projectPath, "Window.gvi");
+            bool Shown() => System.Windows.Application.Current.Windows.OfType<PanelExecutionWindow>().Any(w => w.ExecutableFunction == executable);
+            bool shownDuringRun = false;
+            executable.CurrentSimpleExecutionStateChanged += (s, a) => shownDuringRun |= Shown();
+            vi.ExecuteVI(vi.GetInputDataItemCollection(), NoPanel, false);
+            Assert.True(shownDuringRun);
+            Assert.False(Shown());
+            vi.CleanupRuntimeReferences();
+        }
+    }
+}
