@@ -330,6 +330,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     default:
                         throw new NotSupportedException();
                 }
+                _names.Add(name);
+                NumItems = _fields.Length;
                 return _fields[_fields.Length - 1];
             }
             catch (Exception exception)
