@@ -333,7 +333,7 @@ namespace NationalInstruments.ComponentEditor.SourceModel
         {
             var fileName = suggestedName.Last;
             var path = System.IO.Path.Combine(Directory, fileName);
-            for (var i = 2; System.IO.File.Exists(path) || _files.Any(f => string.Equals(f.GetFilePath(), path, StringComparison.OrdinalIgnoreCase)); i++)
+            for (var i = 2; IsTaken(path); i++)
             {
                 path = System.IO.Path.Combine(Directory, $"{System.IO.Path.GetFileNameWithoutExtension(fileName)} {i}{System.IO.Path.GetExtension(fileName)}");
             }
@@ -344,12 +344,14 @@ namespace NationalInstruments.ComponentEditor.SourceModel
         {
             var componentNamespace = GetOrAddNamespace(namespacePath.ToArray());
             var path = System.IO.Path.Combine(new[] { Directory }.Concat(componentNamespace.Path).Concat(new[] { fileName }).ToArray());
-            if (System.IO.File.Exists(path) || _files.Any(f => string.Equals(f.GetFilePath(), path, StringComparison.OrdinalIgnoreCase)))
+            if (IsTaken(path))
             {
                 throw new IOException("A file named " + fileName + " already exists in " + Envoy.Name + ".");
             }
             return CreateFile(componentNamespace, path);
         }
+
+        private bool IsTaken(string path) => System.IO.File.Exists(path) || _files.Any(f => string.Equals(f.GetFilePath(), path, StringComparison.OrdinalIgnoreCase));
 
         private Envoy CreateFile(ComponentNamespace componentNamespace, string path)
         {
