@@ -31,6 +31,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 case NITypeKind.UInt64:
                 case NITypeKind.Single:
                 case NITypeKind.Double:
+                case NITypeKind.ComplexSingle:
+                case NITypeKind.ComplexDouble:
                 case NITypeKind.SingleTimeInterval:
                 case NITypeKind.DoubleTimeInterval:
                 case NITypeKind.CurrencyTimeInterval:
@@ -44,9 +46,13 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     return LVNXGDataItemType.Array;
                 case NITypeKind.Enum:
                     return LVNXGDataItemType.Enum;
+                case NITypeKind.Cluster:
+                    return LVNXGDataItemType.Cluster;
                 case NITypeKind.OpaqueIndirect:
                     switch (niTypeName)
                     {
+                        case "Variant":
+                            return LVNXGDataItemType.Variant;
                         case "UInt8AnalogWaveform":
                         case "UInt16AnalogWaveform":
                         case "UInt32AnalogWaveform":
@@ -115,6 +121,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 case NITypeKind.UInt64:
                 case NITypeKind.Single:
                 case NITypeKind.Double:
+                case NITypeKind.ComplexSingle:
+                case NITypeKind.ComplexDouble:
                 case NITypeKind.SingleTimeInterval:
                 case NITypeKind.DoubleTimeInterval:
                 case NITypeKind.CurrencyTimeInterval:
@@ -165,6 +173,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             isReadOnly,
                             getCurrentValue);
 
+                case NITypeKind.Cluster:
+                    return new ClusterDataItem(host, document, name, dataType, isReadOnly, getCurrentValue);
+
                 case NITypeKind.OpaqueIndirect:
                     switch (niTypeName)
                     {
@@ -195,7 +206,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                     niTypeKind,
                                     niTypeName,
                                     isReadOnly,
-                                    getCurrentValue);
+                                    getCurrentValue,
+                                    null);
 
                         case "Tag":
                         case "Refnum":

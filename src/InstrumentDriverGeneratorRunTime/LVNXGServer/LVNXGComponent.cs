@@ -395,6 +395,10 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
         private bool MatchComponentDefinitionEnvoy(Envoy e)
         {
+            if (!Name.Contains("::"))
+            {
+                return string.Equals(System.IO.Path.GetFullPath(e.GetFilePath()), System.IO.Path.GetFullPath(Path), StringComparison.OrdinalIgnoreCase);
+            }
             return e.MakeAbsoluteQualifiedName().Equals(new QualifiedName(Name.Split(new string[] { "::" }, StringSplitOptions.None)));
         }
     }

@@ -282,6 +282,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         }
 
                         _viDocument = (VIDocument)relFile.EditDocument();
+                        _qualifiedName = _viDocument.Envoy.MakeAbsoluteQualifiedName();
 
                         await _documentManager.SaveAllAsync();
                     }
@@ -619,10 +620,16 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     {
                         if (mutuex.WaitOne(-1))
                         {
-                            var fRes = ExecuteVI2Async(_viDocument, inputs, breakonEntry).Result;
-                            var returnValue = new DataItemCollection(_host, _viDocument, true, ParameterCallDirection.Output, true);
-                            mutuex.ReleaseMutex();
-                            return returnValue;
+                            try
+                            {
+                                var fRes = ExecuteVI2Async(_viDocument, inputs, breakonEntry).Result;
+                                var returnValue = new DataItemCollection(_host, _viDocument, true, ParameterCallDirection.Output, true);
+                                return returnValue;
+                            }
+                            finally
+                            {
+                                mutuex.ReleaseMutex();
+                            }
                         }
                     }
                     finally

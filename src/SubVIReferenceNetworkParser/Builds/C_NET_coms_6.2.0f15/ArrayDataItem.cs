@@ -279,6 +279,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 case NITypeKind.Enum:
                     this._mType = LVNXGArrayType.Enum;
                     break;
+                case NITypeKind.Waveform:
                 case NITypeKind.Cluster:
                     this._mType = LVNXGArrayType.Cluster;
                     if (singleDataItem != null)
@@ -464,7 +465,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 				case LVNXGArrayType.Cluster:
 					if (!this._holdsDictonary)
 					{
-						return new ClusterDataItem(this._host, this._document, this.Name, this._arrayElementType, this._isReadOnly, false);
+						return new ClusterDataItem(this._host, this._document, this.Name, this._arrayElementType, this._isReadOnly, false, this._defaultElementValue as ICluster);
 					}
 					ExtendedPropertyDictionary value = new ExtendedPropertyDictionary();
 					if (this._dictionary.Count > 0)

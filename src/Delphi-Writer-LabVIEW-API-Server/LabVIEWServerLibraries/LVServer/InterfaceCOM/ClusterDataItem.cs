@@ -88,14 +88,23 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 var fields = new List<ILVNXGDataItem>();
                 var callDirection = _isReadOnly ? NationalInstruments.CommonModel.ParameterCallDirection.Output : NationalInstruments.CommonModel.ParameterCallDirection.Input;
 
-                foreach (var connectorPaneTerminal in vi.ConnectorPane.ConnectedTerminals)
+                // A cluster's fields come from its type and its value; a dictionary's from the VI's connector pane.
+                var items = _niType != null
+                    ? _niType.GetFields().Select(field => (Name: field.GetUserDefinedName(), DataType: field.GetDataType()))
+                    : vi.ConnectorPane.ConnectedTerminals.Where(terminal => terminal.Parameter.CallDirection == callDirection)
+                        .Select(terminal => (terminal.Parameter.Name, ((NationalInstruments.MocCommon.SourceModel.DataItem)terminal.Parameter.Element).DataType));
+                if (_niType != null && clusterValues == null)
                 {
-                    var dataItem = connectorPaneTerminal.Parameter.Element as NationalInstruments.MocCommon.SourceModel.DataItem;
-                    var type = dataItem.DataType.GetKind();
-                    var niType = dataItem.DataType;
+                    clusterValues = VIHelper.GetDataItemValue(vi, Name, getCurrentValue) as ICluster;
+                }
+
+                foreach (var item in items)
+                {
+                    var type = item.DataType.GetKind();
+                    var niType = item.DataType;
                     var typeName = niType.GetName();
 
-                    bool isReadOnly = connectorPaneTerminal.Parameter.CallDirection == NationalInstruments.CommonModel.ParameterCallDirection.Output;
+                    bool isReadOnly = _isReadOnly;
 
                     if (niType.IsActiveXRefnum())
                     {
@@ -108,11 +117,6 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     else if (RefnumAttributes.HasRefnumAttribute(niType))
                     {
                         typeName = RefnumAttributes.GetRefnumOrTag(niType).ToString();
-                    }
-
-                    if (connectorPaneTerminal.Parameter.CallDirection != callDirection)
-                    {
-                        continue;
                     }
 
                     switch (type)
@@ -129,44 +133,46 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.UInt16:
                         case NITypeKind.UInt32:
                         case NITypeKind.UInt64:
+                        case NITypeKind.ComplexSingle:
+                        case NITypeKind.ComplexDouble:
                             {
-                                var numberTestValue = _holdsDictonary ? (double) _dictionary[connectorPaneTerminal.Parameter.Name] : (double) clusterValues[connectorPaneTerminal.Parameter.Name];
-                                fields.Add(new NumberDataItem(_host, connectorPaneTerminal.Parameter.Name, type, isReadOnly, numberTestValue));
+                                var numberTestValue = _holdsDictonary ? _dictionary[item.Name] : clusterValues[item.Name];
+                                fields.Add(new NumberDataItem(_host, item.Name, type, isReadOnly, numberTestValue));
                                 break;
                             }
 
                         case NITypeKind.Enum:
                             {
-                                fields.Add(new EnumDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, getCurrentValue));
+                                fields.Add(_holdsDictonary ? new EnumDataItem(_host, _document, item.Name, isReadOnly, getCurrentValue) : new EnumDataItem(_host, _document, item.Name, niType, isReadOnly, clusterValues[item.Name]));
                             }
                             break;
                         case NITypeKind.Boolean:
                             {
-                                var booleanTestValue = _holdsDictonary ? (bool)_dictionary[connectorPaneTerminal.Parameter.Name] : (bool)clusterValues[connectorPaneTerminal.Parameter.Name];
-                                fields.Add(new BooleanDataItem(_host, connectorPaneTerminal.Parameter.Name, isReadOnly, booleanTestValue));
+                                var booleanTestValue = _holdsDictonary ? (bool)_dictionary[item.Name] : (bool)clusterValues[item.Name];
+                                fields.Add(new BooleanDataItem(_host, item.Name, isReadOnly, booleanTestValue));
                             }
 
                             break;
                         case NITypeKind.String:
                             {
-                                var stringTestValue = _holdsDictonary ? (string)_dictionary[connectorPaneTerminal.Parameter.Name] : (string)clusterValues[connectorPaneTerminal.Parameter.Name];
-                                fields.Add(new StringDataItem(_host, connectorPaneTerminal.Parameter.Name, isReadOnly, stringTestValue));
+                                var stringTestValue = _holdsDictonary ? (string)_dictionary[item.Name] : (string)clusterValues[item.Name];
+                                fields.Add(new StringDataItem(_host, item.Name, isReadOnly, stringTestValue));
                             }
                             break;
                         case NITypeKind.Array:
                         case NITypeKind.FixedSizeArray:
-                            fields.Add(new ArrayDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, type, isReadOnly, getCurrentValue));
+                            fields.Add(_holdsDictonary ? new ArrayDataItem(_host, _document, item.Name, type, isReadOnly, getCurrentValue) : new ArrayDataItem(_host, _document, item.Name, type, isReadOnly, getCurrentValue, clusterValues[item.Name], niType.GetElementType().GetKind()));
                             break;
                         case NITypeKind.Cluster:
                             if (!_holdsDictonary)
                             {
-                                var clusterValueTestValue = (ICluster) clusterValues[connectorPaneTerminal.Parameter.Name];
-                                fields.Add(new ClusterDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, niType, isReadOnly, getCurrentValue,clusterValueTestValue));
+                                var clusterValueTestValue = (ICluster) clusterValues[item.Name];
+                                fields.Add(new ClusterDataItem(_host, _document, item.Name, niType, isReadOnly, getCurrentValue,clusterValueTestValue));
                             }
                             else
                             {
-                                var clusterValueTestValue = (ExtendedPropertyDictionary)_dictionary[connectorPaneTerminal.Parameter.Name];
-                                fields.Add(new ClusterDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, clusterValueTestValue));
+                                var clusterValueTestValue = (ExtendedPropertyDictionary)_dictionary[item.Name];
+                                fields.Add(new ClusterDataItem(_host, _document, item.Name, isReadOnly, clusterValueTestValue));
                             }
                             
                             break;
@@ -175,7 +181,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             switch (typeName)
                             {
                                 case "Variant":
-                                    fields.Add(new VariantDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, getCurrentValue));
+                                    fields.Add(_holdsDictonary ? new VariantDataItem(_host, _document, item.Name, isReadOnly, getCurrentValue) : new VariantDataItem(_host, _document, item.Name, isReadOnly, getCurrentValue, clusterValues[item.Name]));
                                     break;
 
                                 case "UInt8AnalogWaveform":
@@ -190,25 +196,25 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 case "ComplexSingleAnalogWaveform":
                                 case "DoubleAnalogWaveform":
                                 case "SingleAnalogWaveform":
-                                    fields.Add(new WaveformDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, type, typeName, isReadOnly, getCurrentValue));
+                                    fields.Add(new WaveformDataItem(_host, _document, item.Name, type, typeName, isReadOnly, getCurrentValue, _holdsDictonary ? null : clusterValues[item.Name]));
                                     break;
                                 case "Tag":
                                 case "Refnum":
                                 case "TagRefnum":
-                                    var refTestValue = VIHelper.GetControlValues(_host, _document, new List<string> { connectorPaneTerminal.Parameter.Name }, getCurrentValue).Result[connectorPaneTerminal.Parameter.Name];
-                                    fields.Add(new RefnumDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, refTestValue, typeName));
+                                    var refTestValue = _holdsDictonary ? VIHelper.GetControlValues(_host, _document, new List<string> { item.Name }, getCurrentValue).Result[item.Name] : clusterValues[item.Name];
+                                    fields.Add(new RefnumDataItem(_host, _document, item.Name, isReadOnly, refTestValue, typeName));
                                     break;
                                 case "AutomationRefnum":
-                                    fields.Add(new COMReferenceDataItem(_host,_document,connectorPaneTerminal.Parameter.Name, isReadOnly, null));
+                                    fields.Add(new COMReferenceDataItem(_host,_document,item.Name, isReadOnly, null));
                                     break;
                                 case "Cluster":
-                                    fields.Add(new ClusterDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, niType, isReadOnly, getCurrentValue));
+                                    fields.Add(new ClusterDataItem(_host, _document, item.Name, niType, isReadOnly, getCurrentValue));
                                     break;
                                 case "Path":
-                                    fields.Add(new PathDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, getCurrentValue));
+                                    fields.Add(new PathDataItem(_host, _document, item.Name, isReadOnly, getCurrentValue, _holdsDictonary ? null : (NIPath)clusterValues[item.Name]));
                                     break;
                                 case "Timestamp":
-                                    fields.Add(new TimestampDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, getCurrentValue));
+                                    fields.Add(_holdsDictonary ? new TimestampDataItem(_host, _document, item.Name, isReadOnly, getCurrentValue) : new TimestampDataItem(_host, item.Name, isReadOnly, (PrecisionDateTime)clusterValues[item.Name]));
                                     break;
                                 default:
                                     break;

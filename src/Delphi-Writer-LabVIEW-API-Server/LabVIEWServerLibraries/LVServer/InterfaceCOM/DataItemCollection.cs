@@ -120,6 +120,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.SingleFloat:
                         case NITypeKind.DoubleFloat:
                         case NITypeKind.ExtendedFloat:
+                        case NITypeKind.ComplexSingle:
+                        case NITypeKind.ComplexDouble:
 
                             _fields.Add(new NumberDataItem(_host, connectorPaneTerminal.Parameter.Name, type, isReadOnly, VIHelper.GetControlValues(_host, _document, new List<string> { connectorPaneTerminal.Parameter.Name }, getCurrentValue).Result[connectorPaneTerminal.Parameter.Name]));
                             break;
@@ -136,6 +138,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.Array:
                         case NITypeKind.FixedSizeArray:
                             _fields.Add(new ArrayDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, type, isReadOnly, getCurrentValue));
+                            break;
+                        case NITypeKind.Cluster:
+                            _fields.Add(new ClusterDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, niType, isReadOnly, getCurrentValue));
                             break;
                         case NITypeKind.Waveform:
 
@@ -156,7 +161,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 case "ComplexSingleAnalogWaveform":
                                 case "DoubleAnalogWaveform":
                                 case "SingleAnalogWaveform":
-                                    _fields.Add(new WaveformDataItem(_host,_document,connectorPaneTerminal.Parameter.Name, type, typeName, isReadOnly, getCurrentValue));
+                                    _fields.Add(new WaveformDataItem(_host,_document,connectorPaneTerminal.Parameter.Name, type, typeName, isReadOnly, getCurrentValue, null));
                                     break;
                                 case "Tag":
                                 case "Refnum":
@@ -314,6 +319,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         break;
                     case LVNXGDataItemType.Timestamp:
                         value = ((TimestampDataItem)field).GetValueInternal();
+                        break;
+                    case LVNXGDataItemType.Variant:
+                        value = ((VariantDataItem)field).GetValueInternal();
                         break;
                 }
                 controlValues.Add(field.Name, value);

@@ -139,6 +139,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     }
                 case true when docType.Equals("NationalInstruments.MocCommon.Modeling.TypeDefinition", StringComparison.OrdinalIgnoreCase) == true:
                     {
+                        if (envoy.IsProjectPresenceAutomaticallyManaged() == true) { break; }
                         if (envoy.IsUnderNullTarget() == false) { _projectItems.Add(envoy); }
                         break;
                     }

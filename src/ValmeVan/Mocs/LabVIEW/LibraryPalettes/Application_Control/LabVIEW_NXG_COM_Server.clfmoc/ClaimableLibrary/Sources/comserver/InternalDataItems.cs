@@ -454,6 +454,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         throw new NotImplementedException();
                 }
                 _currentValue = dataItem;
+                Type = newType;
                 return dataItem;
             }
             catch (Exception ex)
