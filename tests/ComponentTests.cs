@@ -38,6 +38,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             Assert.Equal("Library", component.DefaultConfigurationName);
             Assert.Equal(component.Path, project.GetProjectItems().GetItemByName("Library.gcomp").GetComponent().Path);
             Assert.Equal(component.Path, project.GetVI(Name + "::Add.gvi").GetComponent().Path);
+            Assert.Equal(component.Path, project.GetComponent("This Computer", component.Path).Path);
 
             Assert.Contains("Unable to obtain TargetScope for Component under target - Nowhere", Assert.Throws<InvalidOperationException>(() => project.GetComponent("Nowhere", Name)).Message);
             Assert.Contains("Unable to obtain Component - Test.lvproject::DevSystem::Other.gcomp under target - DevSystem", Assert.Throws<InvalidOperationException>(() => project.GetComponent("this computer", "Test.lvproject::DevSystem::Other.gcomp")).Message);

@@ -56,7 +56,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
                 ("UInt32", LVNXGNumberType.UInt32, "4000000000", uint.MaxValue), ("UInt64", LVNXGNumberType.UInt64, "18000000000000000000", ulong.MaxValue),
                 ("Single", LVNXGNumberType.Single, "1.25", 0), ("Double", LVNXGNumberType.Double, "3.5", 0),
             };
-            var inputs = Inputs(widths.Select(w => In(w.Type, w.Type, w.Value)).Concat(new[] { In("CDB", "Variant", "ComplexDouble=1.5-2i"), In("CSG", "Variant", "ComplexSingle=0.5+1i") }).ToArray());
+            var inputs = Inputs(widths.Select(w => In(w.Type, w.Type, w.Value)).Concat(new[] { In("CDB", "ComplexDouble", "1.5-2i"), In("CSG", "Variant", "ComplexSingle=0.5+1i") }).ToArray());
             foreach (var w in widths)
             {
                 var number = Item<ILVNXGNumberDataItem>(inputs, w.Type);
@@ -86,13 +86,14 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             Assert.Throws<System.IO.InvalidDataException>(() => dbl.GetComplexDouble(ref re, ref im));
             foreach (var (name, type, real, imaginary) in new[] { ("CDB", LVNXGNumberType.ComplexDouble, 1.5, -2.0), ("CSG", LVNXGNumberType.ComplexSingle, 0.5, 1.0) })
             {
-                var complex = (ILVNXGNumberDataItem)Item<ILVNXGVariantDataItem>(inputs, name).Value;
+                var complex = inputs.GetNthSubPropertyByName(name) as ILVNXGNumberDataItem ?? (ILVNXGNumberDataItem)Item<ILVNXGVariantDataItem>(inputs, name).Value;
                 complex.GetComplexDouble(ref re, ref im);
                 Assert.Equal((type, real, imaginary), (complex.Type, re, im));
                 complex.SetComplexDouble(3.25, -4);
                 complex.GetComplexDouble(ref re, ref im);
                 Assert.Equal((3.25, -4.0), (re, im));
             }
+            Assert.Equal(LVNXGDataItemType.Number, Item<ILVNXGVariantDataItem>(inputs, "CSG").Type);
         }
 
         [Fact]
@@ -169,6 +170,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             foreach (var (type, typeName) in new[] { (LVNXGDataItemType.Number, ""), (LVNXGDataItemType.Boolean, ""), (LVNXGDataItemType.Path, ""), (LVNXGDataItemType.Timestamp, ""), (LVNXGDataItemType.Variant, ""), (LVNXGDataItemType.Waveform, "DoubleAnalogWaveform") })
             {
                 Assert.Equal(type, any.ChangeType(type, typeName).DataItemType);
+                Assert.Equal(type, any.Type);
                 Assert.Equal(type, any.Value.DataItemType);
             }
             Assert.Throws<ArgumentException>(() => any.ChangeType(LVNXGDataItemType.Waveform, "Cluster"));
@@ -244,8 +246,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         [Fact]
         public void AClusterArraysElementsGiveTheirFieldsByIndexAndNameAndTakeAddedItems()
         {
-            var inputs = Inputs(In("x", "Double", "0"), In("ok", "Boolean", "false"), In("name", "String", ""),
-                In("Points", "Array<Cluster(x:Double,ok:Boolean,name:String)>", "[{x:1,ok:true,name:\"a\"},{x:2,ok:false,name:\"b\"}]"));
+            var inputs = Inputs(In("Points", "Array<Cluster(x:Double,ok:Boolean,name:String)>", "[{x:1,ok:true,name:\"a\"},{x:2,ok:false,name:\"b\"}]"));
             var points = Item<ILVNXGArrayDataItem>(inputs, "Points");
             Assert.Equal(LVNXGArrayType.Cluster, points.Type);
             var elements = points.GetClusterArray();

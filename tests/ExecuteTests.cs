@@ -111,6 +111,96 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
+        public void ARefusedRunLetsTheNextRunFromAnotherThreadHaveTheVIsMutex()
+        {
+            var vi = Open("Refused.gvi", Echo, NonReentrant, out _);
+            Assert.Throws<InvalidOperationException>(() => vi.ExecuteVI(null, NoPanel, false));
+            var run = Task.Run(() => vi.ExecuteVI(SetEchoInputs(vi, 3, "next", true, new double[0]), NoPanel, false));
+            Assert.True(run.Wait(10000));
+            AssertEchoOutputs(run.Result, 3, "next", true, new long[0]);
+            vi.CleanupRuntimeReferences();
+        }
+
+        private static string Wired(string name, string type, string value) =>
+            $"<DataItem Name=\"{name}\" Type=\"{System.Security.SecurityElement.Escape(type)}\" Direction=\"Input\" Usage=\"Optional\" Default=\"{System.Security.SecurityElement.Escape(value)}\" Description=\"\"/>" +
+            $"<DataItem Name=\"{name} out\" Type=\"{System.Security.SecurityElement.Escape(type)}\" Direction=\"Output\" Usage=\"Required\" Description=\"\" Wire=\"{name}\"/>";
+
+        private static T Item<T>(ILVNXGDataItemCollection items, string name) => (T)items.GetNthSubPropertyByName(name);
+
+        [Fact]
+        public void ComplexNumbersClustersAndArraysOfClustersShowTheirFieldsAndComeBackAsSet()
+        {
+            var vi = Open("Fields.gvi", Wired("Z", "ComplexDouble", "1.5-2i") + Wired("Rec", "Cluster(id:UInt32,label:String,on:Boolean)", "{id:7,label:\"seven\",on:true}")
+                + Wired("Pts", "Array<Cluster(x:Double,y:Double)>", "[{x:1,y:2},{x:3,y:4}]"), NonReentrant, out _);
+            var terminals = vi.GetConnectedTerminals();
+            Assert.Equal((LVNXGDataItemType.Number, LVNXGDataItemType.Cluster, LVNXGDataItemType.Array),
+                (terminals.GetItemByName("Z").DataType, terminals.GetItemByName("Rec out").DataType, terminals.GetItemByName("Pts").DataType));
+            Assert.Equal("seven", ((ILVNXGStringDataItem)((ILVNXGClusterDataItem)terminals.GetItemByName("Rec").DefaultValue).GetNthSubPropertyByName("label")).GetStringValue());
+
+            var inputs = vi.GetInputDataItemCollection();
+            double re = 0, im = 0;
+            Item<ILVNXGNumberDataItem>(inputs, "Z").GetComplexDouble(ref re, ref im);
+            Assert.Equal((1.5, -2.0), (re, im));
+            Item<ILVNXGNumberDataItem>(inputs, "Z").SetComplexDouble(3, 4);
+            var rec = Item<ILVNXGClusterDataItem>(inputs, "Rec");
+            Assert.Equal(new[] { "id", "label", "on" }, Enumerable.Range(0, rec.NumItems).Select(rec.GetNthSubPropertyName));
+            Assert.Equal(7UL, ((ILVNXGNumberDataItem)rec.GetNthSubPropertyByName("id")).GetUInt64());
+            ((ILVNXGNumberDataItem)rec.GetNthSubPropertyByName("id")).SetUInt64(42);
+            ((ILVNXGBooleanDataItem)rec.GetNthSubPropertyByName("on")).SetBooleanValue(false);
+            var pts = Item<ILVNXGArrayDataItem>(inputs, "Pts");
+            var elements = pts.GetClusterArray();
+            Assert.Equal(new[] { "x", "y" }, Enumerable.Range(0, elements[1].NumItems).Select(elements[1].GetNthSubPropertyName));
+            ((ILVNXGNumberDataItem)elements[1].GetNthSubPropertyByName("y")).SetDouble(40);
+            pts.SetClusterArray(elements);
+
+            var outputs = vi.ExecuteVI(inputs, NoPanel, false);
+            Item<ILVNXGNumberDataItem>(outputs, "Z out").GetComplexDouble(ref re, ref im);
+            Assert.Equal((3.0, 4.0), (re, im));
+            var recOut = Item<ILVNXGClusterDataItem>(outputs, "Rec out");
+            Assert.Equal((42UL, "seven", false), (((ILVNXGNumberDataItem)recOut.GetNthSubProperty(0)).GetUInt64(),
+                ((ILVNXGStringDataItem)recOut.GetNthSubProperty(1)).GetStringValue(), ((ILVNXGBooleanDataItem)recOut.GetNthSubProperty(2)).GetBooleanValue()));
+            Assert.Equal(new[] { 1.0, 2.0, 3.0, 40.0 }, Item<ILVNXGArrayDataItem>(outputs, "Pts out").GetClusterArray()
+                .SelectMany(p => new[] { p.GetNthSubPropertyByName("x"), p.GetNthSubPropertyByName("y") }).Select(n => ((ILVNXGNumberDataItem)n).GetDouble()));
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
+        public void VariantsWaveformsAndArraysOfPathsTimestampsAndRefnumsReachTheVIAndComeBack()
+        {
+            const string wave = "{t0:\"2024-05-01T12:00:00.0000000Z\",dt:0.5,Y:[1,2]}";
+            var vi = Open("Kinds.gvi", Wired("Any", "Variant", "Double=1.5") + Wired("Wave", "AnalogWaveform<Double>", wave) + Wired("Kept", "AnalogWaveform<Int16>", wave)
+                + Wired("Paths", "Array<Path>", "[\"C:\\\\a.txt\"]") + Wired("Times", "Array<Timestamp>", "[]") + Wired("Refs", "Array<Refnum>", "[1,2]"), NonReentrant, out _);
+            var inputs = vi.GetInputDataItemCollection();
+            ((ILVNXGNumberDataItem)Item<ILVNXGVariantDataItem>(inputs, "Any").ChangeType(LVNXGDataItemType.Number, string.Empty)).SetDouble(12.5);
+            var waveform = Item<ILVNXGClusterDataItem>(inputs, "Wave");
+            Assert.Equal(new[] { 1.0, 2.0 }, ((ILVNXGArrayDataItem)waveform.GetNthSubPropertyByName("Y")).GetDoubleArray());
+            ((ILVNXGTimestampDataItem)waveform.GetNthSubPropertyByName("t0")).Timestamp = "1/2/2030 3:04:05.006 AM";
+            ((ILVNXGNumberDataItem)waveform.GetNthSubPropertyByName("dt")).SetDouble(0.25);
+            ((ILVNXGArrayDataItem)waveform.GetNthSubPropertyByName("Y")).SetDoubleArray(new[] { 9.0, 8.0 });
+            Item<ILVNXGArrayDataItem>(inputs, "Paths").SetStringArray(new[] { @"C:\x.txt" });
+            var times = Item<ILVNXGArrayDataItem>(inputs, "Times");
+            times.SetArrayDimensionsandBounds(new long[] { 1 }, new long[0], new long[0]);
+            times.SetStringArray(new[] { "1/2/2030 3:04:05.006 AM" });
+            var refs = Item<ILVNXGArrayDataItem>(inputs, "Refs");
+            var refnums = refs.GetVariantArray();
+            ((ILVNXGReferenceDataItem)refnums[1].Value).SetRefnumValue(55);
+            refs.SetVariantArray(refnums);
+
+            var outputs = vi.ExecuteVI(inputs, NoPanel, false);
+            Assert.Equal(12.5, ((ILVNXGNumberDataItem)Item<ILVNXGVariantDataItem>(outputs, "Any out").Value).GetDouble());
+            var waveOut = Item<ILVNXGClusterDataItem>(outputs, "Wave out");
+            Assert.Equal(("1/2/2030 3:04:05.006 AM", 0.25), (((ILVNXGTimestampDataItem)waveOut.GetNthSubProperty(0)).Timestamp, ((ILVNXGNumberDataItem)waveOut.GetNthSubProperty(1)).GetDouble()));
+            Assert.Equal(new[] { 9.0, 8.0 }, ((ILVNXGArrayDataItem)waveOut.GetNthSubPropertyByName("Y")).GetDoubleArray());
+            Assert.Equal(new[] { 1.0, 2.0 }, ((ILVNXGArrayDataItem)Item<ILVNXGClusterDataItem>(outputs, "Kept out").GetNthSubPropertyByName("Y")).GetDoubleArray());
+            var document = _fixture.Host.GetSharedExportedValue<ICompositionHostManager>().Hosts.Where(h => !h.IsDisposed).SelectMany(h => h.GetSharedExportedValue<IDocumentManager>().OpenDocuments)
+                .OfType<VIDocument>().Last(d => d.StoragePath == vi.Path).VirtualInstrument;
+            object Indicator(string name) => document.MatchingDataItems(name).Single().CurrentValue;
+            Assert.Equal(@"C:\x.txt", ((NationalInstruments.DataValues.NIPath[])Indicator("Paths out")).Single().ToString());
+            Assert.Equal(new[] { 2030, 55 }, new[] { ((PrecisionDateTime[])Indicator("Times out")).Single().ToDateTime().Year, (int)((ILVNXGReferenceDataItem)Item<ILVNXGArrayDataItem>(outputs, "Refs out").GetVariantArray()[1].Value).GetRefnumValue() });
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
         public void AReentrantVIRunsThroughOneScriptedCallerVIReusedOnTheNextRunWithItsOwnReferences()
         {
             int components = Runtime.OpenComponentReferenceCount, vis = Runtime.OpenVIReferenceCount;

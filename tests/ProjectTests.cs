@@ -34,18 +34,19 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         [Fact]
         public void OpenProjectListsItsItemsWithTheirProperties()
         {
-            string path = ComServerFixture.WriteProject("<File Path=\"Sub/Mul.gvi\" Namespace=\"Sub\"/>", ("Add.gvi", Pass));
+            string path = ComServerFixture.WriteProject("<File Path=\"Sub/Mul.gvi\" Namespace=\"Sub\"/><File Path=\"Shape.gtype\"/>", ("Add.gvi", Pass));
             string library = Path.Combine(Path.GetDirectoryName(path), "Library");
             File.WriteAllText(Path.Combine(library, "Add.gvi"), File.ReadAllText(Path.Combine(library, "Add.gvi")).Replace("Description=\"\">", "Description=\"Adds.\">"));
             Directory.CreateDirectory(Path.Combine(library, "Sub"));
             File.Copy(Path.Combine(library, "Add.gvi"), Path.Combine(library, "Sub", "Mul.gvi"));
+            File.WriteAllText(Path.Combine(library, "Shape.gtype"), "<TypeDefinition/>");
 
             var project = _fixture.Application.OpenProject(path);
             Assert.Equal("Test.lvproject", project.Name);
             Assert.True(project.IsValid);
             project.ShowWindow();
             var items = project.GetProjectItems();
-            Assert.Equal(new[] { "", "::Add.gvi", "::Sub::Mul.gvi" }.Select(n => "Test.lvproject::DevSystem::Library.gcomp" + n), Enumerable.Range(0, items.Count).Select(i => items.GetItem(i).URLAbsQualifiedName));
+            Assert.Equal(new[] { "", "::Add.gvi", "::Sub::Mul.gvi", "::Shape.gtype" }.Select(n => "Test.lvproject::DevSystem::Library.gcomp" + n), Enumerable.Range(0, items.Count).Select(i => items.GetItem(i).URLAbsQualifiedName));
 
             var component = items.GetItem(0);
             Assert.Equal(LVNXGDocumentType.Component, component.Type);

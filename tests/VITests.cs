@@ -72,6 +72,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             Assert.Equal("Test.lvproject::DevSystem::Library.gcomp::Sub::Old.gvi", added.URLAbsQualifiedName);
             Assert.Equal(3, added.GetConnectedTerminals().Count);
             Assert.Equal(existing, added.Path);
+            Assert.True(added.IsValid());
             Assert.Contains("Old.gvi", File.ReadAllText(Path.Combine(library, "Library.gcomp")));
         }
 
