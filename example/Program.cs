@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using NationalInstruments.Composition;
 using NationalInstruments.LVNXG.COMServer.ExternalCode;
@@ -61,6 +62,7 @@ internal static class Program
         ((ILVNXGNumberDataItem)inputs.GetNthSubPropertyByName("Count")).SetInt64(7);
         ((ILVNXGStringDataItem)inputs.GetNthSubPropertyByName("Text")).SetStringValue("from the client");
         ((ILVNXGArrayDataItem)inputs.GetNthSubPropertyByName("Values")).SetDoubleArray(new[] { 1.25, 2.5, 3.75 });
+        ((ILVNXGNumberDataItem)((ILVNXGClusterDataItem)inputs.GetNthSubPropertyByName("Point")).GetNthSubPropertyByName("y")).SetDouble(-8);
         var outputs = vi.ExecuteVI(inputs, default(LVNXGShowFrontPanelOptions), false);
         Console.WriteLine("Executed " + vi.Name + ":");
         for (int i = 0; i < outputs.NumItems; i++)
@@ -84,6 +86,8 @@ internal static class Program
             case ILVNXGEnumDataItem enumeration:
                 enumeration.GetEnumValues(out string[] names);
                 return names[enumeration.GetEnumValue()];
+            case ILVNXGClusterDataItem cluster:
+                return "{" + string.Join(", ", Enumerable.Range(0, cluster.NumItems).Select(i => cluster.GetNthSubPropertyName(i) + ": " + Show(cluster.GetNthSubProperty(i)))) + "}";
             case ILVNXGArrayDataItem array:
                 return "[" + string.Join(", ", array.GetDoubleArray()) + "]";
             default:
