@@ -89,11 +89,11 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 var callDirection = _isReadOnly ? NationalInstruments.CommonModel.ParameterCallDirection.Output : NationalInstruments.CommonModel.ParameterCallDirection.Input;
 
                 // A cluster's fields come from its type and its value; a dictionary's from the VI's connector pane.
-                var items = _niType != null
+                var items = !_holdsDictonary
                     ? _niType.GetFields().Select(field => (Name: field.GetUserDefinedName(), DataType: field.GetDataType()))
                     : vi.ConnectorPane.ConnectedTerminals.Where(terminal => terminal.Parameter.CallDirection == callDirection)
                         .Select(terminal => (terminal.Parameter.Name, ((NationalInstruments.MocCommon.SourceModel.DataItem)terminal.Parameter.Element).DataType));
-                if (_niType != null && clusterValues == null)
+                if (!_holdsDictonary && clusterValues == null)
                 {
                     clusterValues = VIHelper.GetDataItemValue(vi, Name, getCurrentValue) as ICluster;
                 }
