@@ -165,6 +165,28 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
+        public void AClustersArrayOfClustersShowsItsElementsAndComesBackAsSet()
+        {
+            var vi = Open("Shape.gvi", Wired("Shape", "Cluster(name:String,pts:Array<Cluster(x:Double,y:Double)>)", "{name:\"tri\",pts:[{x:1,y:2},{x:3,y:4}]}"), NonReentrant, out _);
+            double[] Points(ILVNXGClusterDataItem shape) => ((ILVNXGArrayDataItem)shape.GetNthSubPropertyByName("pts")).GetClusterArray()
+                .SelectMany(p => new[] { p.GetNthSubPropertyByName("x"), p.GetNthSubPropertyByName("y") }).Select(n => ((ILVNXGNumberDataItem)n).GetDouble()).ToArray();
+            var inputs = vi.GetInputDataItemCollection();
+            var shape = Item<ILVNXGClusterDataItem>(inputs, "Shape");
+            Assert.Equal(new[] { 1.0, 2.0, 3.0, 4.0 }, Points(shape));
+            Assert.Equal(new[] { 1.0, 2.0, 3.0, 4.0 }, Points(Item<ILVNXGClusterDataItem>(vi.ExecuteVI(inputs, NoPanel, false), "Shape out")));
+
+            var pts = (ILVNXGArrayDataItem)shape.GetNthSubPropertyByName("pts");
+            var elements = pts.GetClusterArray();
+            ((ILVNXGNumberDataItem)elements[1].GetNthSubPropertyByName("x")).SetDouble(7);
+            pts.SetClusterArray(elements);
+            Assert.Equal(new[] { 1.0, 2.0, 7.0, 4.0 }, Points(shape));
+            var shapeOut = Item<ILVNXGClusterDataItem>(vi.ExecuteVI(inputs, NoPanel, false), "Shape out");
+            Assert.Equal("tri", ((ILVNXGStringDataItem)shapeOut.GetNthSubPropertyByName("name")).GetStringValue());
+            Assert.Equal(new[] { 1.0, 2.0, 7.0, 4.0 }, Points(shapeOut));
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
         public void VariantsWaveformsAndArraysOfPathsTimestampsAndRefnumsReachTheVIAndComeBack()
         {
             const string wave = "{t0:\"2024-05-01T12:00:00.0000000Z\",dt:0.5,Y:[1,2]}";

@@ -185,7 +185,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             }
             else
             {
-                array = (Array)this._currentValue;
+                array = this._currentValue as Array;
+                temp = this._currentValue as ClusterFieldCollection;
             }
             await this._host.ContinueOnBackground(priority, "Init");
             if (array != null)
@@ -1664,7 +1665,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         array = VIHelper.GetDataItemValue(((VIDocument)this._document).VirtualInstrument, this.Name, this._getCurrentValue) as Array;
                         break;
                     case DataSource.InternalStoredData:
-                        array = (Array)this._currentValue;
+                        array = this._currentValue as Array;
                         break;
                     case DataSource.UserData:
                         array = (Array)this._currentValue;
@@ -1675,7 +1676,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     default:
                         throw new ArgumentOutOfRangeException();
                 }
-                ClusterFieldCollection clusterFieldCollection = VIHelper.GetDataItemValue(((VIDocument)this._document).VirtualInstrument, this.Name, this._getCurrentValue) as ClusterFieldCollection;
+                ClusterFieldCollection clusterFieldCollection = (this._dataSource == DataSource.CompiledVI ? VIHelper.GetDataItemValue(((VIDocument)this._document).VirtualInstrument, this.Name, this._getCurrentValue) : this._currentValue) as ClusterFieldCollection;
                 long num = this.CalculateNumElements();
                 if (array == null && clusterFieldCollection == null && num == 0L)
                 {

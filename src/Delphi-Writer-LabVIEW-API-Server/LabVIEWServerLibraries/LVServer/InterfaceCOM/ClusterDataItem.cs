@@ -161,7 +161,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             break;
                         case NITypeKind.Array:
                         case NITypeKind.FixedSizeArray:
-                            fields.Add(_holdsDictonary ? new ArrayDataItem(_host, _document, item.Name, type, isReadOnly, getCurrentValue) : new ArrayDataItem(_host, _document, item.Name, type, isReadOnly, getCurrentValue, clusterValues[item.Name], niType.GetElementType().GetKind()));
+                            fields.Add(_holdsDictonary ? new ArrayDataItem(_host, _document, item.Name, type, isReadOnly, getCurrentValue) : new ArrayDataItem(_host, _document, item.Name, type, isReadOnly, null, niType.GetElementType().DefaultValue(), niType.GetElementType(), clusterValues[item.Name], niType.GetElementType().GetKind(), getCurrentValue));
                             break;
                         case NITypeKind.Cluster:
                             if (!_holdsDictonary)
