@@ -1658,17 +1658,15 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             }
             else
             {
-                Array array = null;
+                object arrayValue = null;
                 switch (this._dataSource)
                 {
                     case DataSource.CompiledVI:
-                        array = VIHelper.GetDataItemValue(((VIDocument)this._document).VirtualInstrument, this.Name, this._getCurrentValue) as Array;
+                        arrayValue = VIHelper.GetDataItemValue(((VIDocument)this._document).VirtualInstrument, this.Name, this._getCurrentValue);
                         break;
                     case DataSource.InternalStoredData:
-                        array = this._currentValue as Array;
-                        break;
                     case DataSource.UserData:
-                        array = (Array)this._currentValue;
+                        arrayValue = this._currentValue;
                         break;
                     case DataSource.Unknown:
                     case DataSource.ClusterArray:
@@ -1676,7 +1674,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     default:
                         throw new ArgumentOutOfRangeException();
                 }
-                ClusterFieldCollection clusterFieldCollection = (this._dataSource == DataSource.CompiledVI ? VIHelper.GetDataItemValue(((VIDocument)this._document).VirtualInstrument, this.Name, this._getCurrentValue) : this._currentValue) as ClusterFieldCollection;
+                Array array = arrayValue as Array;
+                ClusterFieldCollection clusterFieldCollection = arrayValue as ClusterFieldCollection;
                 long num = this.CalculateNumElements();
                 if (array == null && clusterFieldCollection == null && num == 0L)
                 {
