@@ -187,6 +187,19 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
+        public void AClustersArrayOfPathsComesBackFromARunAndReadsBackTheStringsThatWereSet()
+        {
+            var vi = Open("Bundle.gvi", Wired("Bundle", "Cluster(name:String,files:Array<Path>)", "{name:\"logs\",files:[\"C:\\\\a.txt\",\"C:\\\\b.txt\"]}"), NonReentrant, out _);
+            ILVNXGArrayDataItem Files(ILVNXGDataItemCollection items, string name) => (ILVNXGArrayDataItem)Item<ILVNXGClusterDataItem>(items, name).GetNthSubPropertyByName("files");
+            var inputs = vi.GetInputDataItemCollection();
+            Assert.Equal(new[] { @"C:\a.txt", @"C:\b.txt" }, Files(vi.ExecuteVI(inputs, NoPanel, false), "Bundle out").GetStringArray());
+            Files(inputs, "Bundle").SetStringArray(new[] { @"C:\b.txt", @"C:\z.txt" });
+            Assert.Equal(new[] { @"C:\b.txt", @"C:\z.txt" }, Files(inputs, "Bundle").GetStringArray());
+            Assert.Equal(new[] { @"C:\b.txt", @"C:\z.txt" }, Files(vi.ExecuteVI(inputs, NoPanel, false), "Bundle out").GetStringArray());
+            vi.CleanupRuntimeReferences();
+        }
+
+        [Fact]
         public void VariantsWaveformsAndArraysOfPathsTimestampsAndRefnumsReachTheVIAndComeBack()
         {
             const string wave = "{t0:\"2024-05-01T12:00:00.0000000Z\",dt:0.5,Y:[1,2]}";
@@ -203,6 +216,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             var times = Item<ILVNXGArrayDataItem>(inputs, "Times");
             times.SetArrayDimensionsandBounds(new long[] { 1 }, new long[0], new long[0]);
             times.SetStringArray(new[] { "1/2/2030 3:04:05.006 AM" });
+            Assert.Equal(new[] { @"C:\x.txt", "1/2/2030 3:04:05.006 AM" }, new[] { Item<ILVNXGArrayDataItem>(inputs, "Paths").GetStringArray().Single(), times.GetStringArray().Single() });
             var refs = Item<ILVNXGArrayDataItem>(inputs, "Refs");
             var refnums = refs.GetVariantArray();
             ((ILVNXGReferenceDataItem)refnums[1].Value).SetRefnumValue(55);

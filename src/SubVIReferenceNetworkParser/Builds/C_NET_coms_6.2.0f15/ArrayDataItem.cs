@@ -707,7 +707,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 int num = 0;
                 foreach (object s in array)
                 {
-                    array2[num] = WindowsPathParser.Instance.ParsePath((string)s);
+                    array2[num] = s as NIPath ?? WindowsPathParser.Instance.ParsePath((string)s);
                     num++;
                 }
                 return array2;
@@ -1481,8 +1481,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     long num3 = 0L;
                     foreach (object obj3 in array)
                     {
-                        PrecisionDateTime valueParam = (PrecisionDateTime)obj3;
-                        array4[num3] = valueParam.ToLocalTime().ToString("M/d/yyyy h:mm:ss.fff tt", CultureInfo.InvariantCulture);
+                        array4[num3] = obj3 as string ?? ((PrecisionDateTime)obj3).ToLocalTime().ToString("M/d/yyyy h:mm:ss.fff tt", CultureInfo.InvariantCulture);
                         num3 += 1L;
                     }
                     return array4;
@@ -1493,8 +1492,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             long num2 = 0L;
             foreach (object obj2 in array)
             {
-                NIPath niPath = (NIPath)obj2;
-                array3[num2] = niPath.ToWindowsPath();
+                array3[num2] = obj2 as string ?? ((NIPath)obj2).ToWindowsPath();
                 num2 += 1L;
             }
             return array3;
