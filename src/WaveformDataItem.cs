@@ -355,7 +355,20 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             break;
                         }
                     case "DigitalWaveform":
-                        break;
+                        {
+                            var item = currentValue as DigitalWaveform;
+                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                                item.PrecisionTiming.StartTime);
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                                item.PrecisionTiming.SampleInterval.TotalSeconds);
+                            _fields[2] = new ArrayDataItem(_host,
+                                doc, _names[2], NITypeKind.Array,
+                                isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.U8);
+                            _fields[3] = new ArrayDataItem(_host,
+                                doc, _names[3], NITypeKind.Array,
+                                isReadOnly, item.ExtendedProperties);
+                            break;
+                        }
                     default:
                         throw new NotImplementedException();
                 }
@@ -415,7 +428,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         public ILVNXGDataItem GetNthSubPropertyByName(string propertyName)
         {
             var index = _names.IndexOf(propertyName);
-            return _fields[index];
+            return index < 0 ? null : _fields[index];
         }
 
         /// <summary>

@@ -109,7 +109,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             var text = Item<ILVNXGStringDataItem>(inputs, "Text");
             Assert.Equal(new byte[] { 0x68, 0xC3, 0xA9 }, text.GetString());
             Assert.Equal(new byte[] { 0x68, (byte)'?' }, text.GetStringAsASCII());
-            text.SetString(new byte[] { 0x41, 0xE9 });
+            text.SetString(new byte[] { 0x41, 0xC3, 0xA9 });
             Assert.Equal("A\u00e9", text.GetStringValue());
             text.SetStringFromASCII(Encoding.ASCII.GetBytes("abc"));
             Assert.Equal("abc", text.GetStringValue());
@@ -154,7 +154,8 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         [Fact]
         public void AVariantHoldsAnItemOfItsInnerTypeAndChangesType()
         {
-            var inputs = Inputs(In("Any", "Variant", "Double=1.5"), In("List", "Variant", "Array<Int32>=[1,2]"), In("None", "Variant", ""));
+            var inputs = Inputs(In("Any", "Variant", "Double=1.5"), In("List", "Variant", "Array<Int32>=[1,2]"), In("None", "Variant", ""),
+                In("Wave", "Variant", "AnalogWaveform<Double>={dt:0.5,Y:[1]}"), In("Nested", "Variant", "Variant=Double=2.5"), In("Flags", "Variant", "Array<Boolean>=[true]"));
             var any = Item<ILVNXGVariantDataItem>(inputs, "Any");
             Assert.Equal(LVNXGDataItemType.Number, any.Type);
             Assert.Equal(1.5, ((ILVNXGNumberDataItem)any.Value).GetDouble());
@@ -162,6 +163,10 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             Assert.Equal(LVNXGDataItemType.Array, list.Type);
             Assert.Equal(new long[] { 1, 2 }, ((ILVNXGArrayDataItem)list.Value).GetInt64Array());
             Assert.Equal((LVNXGDataItemType.Unknown, LVNXGDataItemType.Unknown), (Item<ILVNXGVariantDataItem>(inputs, "None").Type, Item<ILVNXGVariantDataItem>(inputs, "None").Value.DataItemType));
+            var wave = (ILVNXGClusterDataItem)Item<ILVNXGVariantDataItem>(inputs, "Wave").Value;
+            Assert.Equal(("DoubleAnalogWaveform", 0.5), (((ILVNXGDataItem)wave).DataItemTypeName, ((ILVNXGNumberDataItem)wave.GetNthSubPropertyByName("dt")).GetDouble()));
+            Assert.Equal(2.5, ((ILVNXGNumberDataItem)((ILVNXGVariantDataItem)Item<ILVNXGVariantDataItem>(inputs, "Nested").Value).Value).GetDouble());
+            Assert.False(((ILVNXGBooleanDataItem)((ILVNXGArrayDataItem)Item<ILVNXGVariantDataItem>(inputs, "Flags").Value).DefaultArrayElementValue).GetBooleanValue());
 
             var text = (ILVNXGStringDataItem)any.ChangeType(LVNXGDataItemType.String, string.Empty);
             Assert.Same(text, any.Value);
@@ -182,7 +187,7 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         {
             var inputs = Inputs(In("Numbers", "Array<Int32>", "[1,2,3]", "ElementDefault=\"7\""), In("Matrix", "Array<Double,2>", "[[1,2],[3,4]]"),
                 In("Big", "Array<UInt64>", "[18000000000000000000]"), In("Names", "Array<String>", "[\"a\",\"bc\"]", "ElementDefault=\"none\""),
-                In("Flags", "Array<Boolean>", "[true,false]"), In("Complexes", "Array<ComplexDouble>", "[1+1i,2-1i]"),
+                In("Flags", "Array<Boolean>", "[true,false]"), In("Complexes", "Array<ComplexDouble>", "[1+1i,2-1i]"), In("Singles", "Array<ComplexSingle>", "[1+1i]"),
                 In("Colors", "Array<Enum<UInt16>(Red,Green,Blue)>", "[Red,Blue]"), In("Variants", "Array<Variant>", "[\"Int32=4\",\"String=x\"]"));
             var numbers = Item<ILVNXGArrayDataItem>(inputs, "Numbers");
             Assert.Equal((LVNXGArrayType.Int32, false), (numbers.Type, numbers.IsFixed));
@@ -231,6 +236,10 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             complexes.SetComplexDoubleArray(new double[] { 3 }, new double[] { 4 });
             complexes.GetComplexDoubleArray(out re, out im);
             Assert.Equal(new double[] { 3, 4 }, re.Concat(im));
+            var singles = Item<ILVNXGArrayDataItem>(inputs, "Singles");
+            singles.SetComplexDoubleArray(new double[] { 2 }, new double[] { -3 });
+            singles.GetComplexDoubleArray(out re, out im);
+            Assert.Equal(new double[] { 2, -3 }, re.Concat(im));
 
             var colors = Item<ILVNXGArrayDataItem>(inputs, "Colors");
             Assert.Equal(LVNXGArrayType.Enum, colors.Type);
@@ -267,6 +276,12 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
                 Assert.Same(added, second.GetNthSubPropertyByName(name));
             }
             Assert.Equal(count + kinds.Length, second.NumItems);
+            Assert.Equal(count + kinds.Length, second.GetItems().NumItems);
+            points.SetClusterArray(elements);
+            points.SetArrayDimensionsandBounds(new long[] { 3 }, new long[0], new long[0]);
+            var padded = points.GetClusterArray();
+            Assert.Equal((3, "a"), (padded.Length, ((ILVNXGStringDataItem)padded[0].GetNthSubPropertyByName("name")).GetStringValue()));
+            Assert.Equal(new[] { "x", "ok", "name" }, Enumerable.Range(0, padded[2].NumItems).Select(padded[2].GetNthSubPropertyName));
             Assert.Throws<NotSupportedException>(() => elements[0].AddItem("e", LVNXGDataItemType.Enum, string.Empty));
             Assert.Throws<ArgumentException>(() => elements[0].AddItem("w", LVNXGDataItemType.Waveform, "Cluster"));
         }

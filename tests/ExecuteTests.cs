@@ -204,9 +204,16 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         {
             const string wave = "{t0:\"2024-05-01T12:00:00.0000000Z\",dt:0.5,Y:[1,2]}";
             var vi = Open("Kinds.gvi", Wired("Any", "Variant", "Double=1.5") + Wired("Wave", "AnalogWaveform<Double>", wave) + Wired("Kept", "AnalogWaveform<Int16>", wave)
-                + Wired("Paths", "Array<Path>", "[\"C:\\\\a.txt\"]") + Wired("Times", "Array<Timestamp>", "[]") + Wired("Refs", "Array<Refnum>", "[1,2]"), NonReentrant, out _);
+                + Wired("Paths", "Array<Path>", "[\"C:\\\\a.txt\"]") + Wired("Times", "Array<Timestamp>", "[]") + Wired("Refs", "Array<Refnum>", "[1,2]")
+                + Wired("Ext", "Array<Extended>", "[1.5,2.5]") + Wired("AnyPath", "Variant", "") + Wired("AnyVariant", "Variant", "") + Wired("AnyWave", "Variant", "") + Wired("AnyList", "Variant", "Array<Int32>=[1,2]"), NonReentrant, out _);
             var inputs = vi.GetInputDataItemCollection();
             ((ILVNXGNumberDataItem)Item<ILVNXGVariantDataItem>(inputs, "Any").ChangeType(LVNXGDataItemType.Number, string.Empty)).SetDouble(12.5);
+            ((ILVNXGPathDataItem)Item<ILVNXGVariantDataItem>(inputs, "AnyPath").ChangeType(LVNXGDataItemType.Path, string.Empty)).Path = @"C:\v.txt";
+            var inner = (ILVNXGVariantDataItem)Item<ILVNXGVariantDataItem>(inputs, "AnyVariant").ChangeType(LVNXGDataItemType.Variant, string.Empty);
+            ((ILVNXGNumberDataItem)inner.ChangeType(LVNXGDataItemType.Number, string.Empty)).SetDouble(4.5);
+            var anyWave = (ILVNXGClusterDataItem)Item<ILVNXGVariantDataItem>(inputs, "AnyWave").ChangeType(LVNXGDataItemType.Waveform, "DoubleAnalogWaveform");
+            ((ILVNXGTimestampDataItem)anyWave.GetNthSubPropertyByName("t0")).Timestamp = "1/2/2030 3:04:05.006 AM";
+            ((ILVNXGArrayDataItem)anyWave.GetNthSubPropertyByName("Y")).SetDoubleArray(new[] { 6.0, 7.0 });
             var waveform = Item<ILVNXGClusterDataItem>(inputs, "Wave");
             Assert.Equal(new[] { 1.0, 2.0 }, ((ILVNXGArrayDataItem)waveform.GetNthSubPropertyByName("Y")).GetDoubleArray());
             ((ILVNXGTimestampDataItem)waveform.GetNthSubPropertyByName("t0")).Timestamp = "1/2/2030 3:04:05.006 AM";
@@ -224,6 +231,11 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
 
             var outputs = vi.ExecuteVI(inputs, NoPanel, false);
             Assert.Equal(12.5, ((ILVNXGNumberDataItem)Item<ILVNXGVariantDataItem>(outputs, "Any out").Value).GetDouble());
+            Assert.Equal(new[] { 1.5, 2.5 }, Item<ILVNXGArrayDataItem>(outputs, "Ext out").GetDoubleArray());
+            Assert.Equal(@"C:\v.txt", ((ILVNXGPathDataItem)Item<ILVNXGVariantDataItem>(outputs, "AnyPath out").Value).Path);
+            Assert.Equal(4.5, ((ILVNXGNumberDataItem)((ILVNXGVariantDataItem)Item<ILVNXGVariantDataItem>(outputs, "AnyVariant out").Value).Value).GetDouble());
+            Assert.Equal(new[] { 6.0, 7.0 }, ((ILVNXGArrayDataItem)((ILVNXGClusterDataItem)Item<ILVNXGVariantDataItem>(outputs, "AnyWave out").Value).GetNthSubPropertyByName("Y")).GetDoubleArray());
+            Assert.Equal(new long[] { 1, 2 }, ((ILVNXGArrayDataItem)Item<ILVNXGVariantDataItem>(outputs, "AnyList out").Value).GetInt64Array());
             var waveOut = Item<ILVNXGClusterDataItem>(outputs, "Wave out");
             Assert.Equal(("1/2/2030 3:04:05.006 AM", 0.25), (((ILVNXGTimestampDataItem)waveOut.GetNthSubProperty(0)).Timestamp, ((ILVNXGNumberDataItem)waveOut.GetNthSubProperty(1)).GetDouble()));
             Assert.Equal(new[] { 9.0, 8.0 }, ((ILVNXGArrayDataItem)waveOut.GetNthSubPropertyByName("Y")).GetDoubleArray());
@@ -260,6 +272,12 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             var error = Assert.Throws<InvalidOperationException>(() => vi.ExecuteVI(inputs, NoPanel, false));
             Assert.Equal("Error thrown in ExecuteVI - The elements of the input array must be clusters, similar to the control to be set.", error.Message);
             vi.CleanupRuntimeReferences();
+
+            var stamped = Open("Stamp.gvi", Wired("At", "Timestamp", ""), NonReentrant, out _);
+            var stamp = stamped.GetInputDataItemCollection();
+            Item<ILVNXGTimestampDataItem>(stamp, "At").Timestamp = "not a time";
+            Assert.Equal("Error thrown in ExecuteVI - Invalid timestamp - not a time", Assert.Throws<InvalidOperationException>(() => stamped.ExecuteVI(stamp, NoPanel, false)).Message);
+            stamped.CleanupRuntimeReferences();
         }
 
         [Fact]

@@ -342,9 +342,16 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 
                 nativeDataType = ((NativeDataLibrary)NativeExecutionLibrary.Instance).CreateNativeDataTypeFromNIType(
                     type, jsonTypeSerialization, NativeLVContext.NullContext);
+                if (_automationCookie != 0)
+                {
+                    ((NativeRuntimeExecutionLibrary)NativeExecutionLibrary.Instance).ReleaseActiveXRefnum(_automationCookie);
+                }
+                else
+                {
+                    LVNXGApplication.AddActiveXRefforCleanup(_document.StoragePath, this);
+                }
                 _automationCookie = ((NativeRuntimeExecutionLibrary)NativeExecutionLibrary.Instance)
                     .GetActiveXControlRefnum(iUnknownPtr, nativeDataType);
-                LVNXGApplication.AddActiveXRefforCleanup(_document.StoragePath, this);
                 refnumval.Value = _automationCookie;
             }
             finally
@@ -404,7 +411,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             {
                 return;
             }
-            if (_automationCookie == 0)
+            if (_automationCookie == 0 && _currentValue == null)
             {
                 return;
             }

@@ -114,6 +114,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         result = 2147483647;
                         break;
                     case LVNXGNumberType.Int64:
+                    default:
                         result = 9223372036854775807;
                         break;
                 }
@@ -148,6 +149,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         result = 4294967295;
                         break;
                     case LVNXGNumberType.UInt64:
+                    default:
                         result = 18446744073709551615;
                         break;
                 }

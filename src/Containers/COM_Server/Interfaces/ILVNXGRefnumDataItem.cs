@@ -79,6 +79,11 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
         public void SetRefnumName(string value)
         {
+            if (_isReadOnly)
+            {
+                throw new System.InvalidOperationException("Cannot set Value for readonly DataItem");
+            }
+
             _tagRefnumVal.Value = value;
         }
 

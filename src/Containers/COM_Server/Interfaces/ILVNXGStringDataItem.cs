@@ -48,15 +48,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
         private static string GetString(IReadOnlyCollection<byte> bytes)
         {
-            var str = new char[bytes.Count];
-            var i = 0;
-            foreach (var b in bytes)
-            {
-                str[i] = Convert.ToChar(b);
-                i++;
-            }
-
-            return new string(str);
+            return Encoding.GetEncoding("UTF-8").GetString(new List<byte>(bytes).ToArray());
         }
 
         public byte[] GetString()

@@ -124,6 +124,12 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 					break;
 				case NITypeKind.ComplexExtended:
 					break;
+				case NITypeKind.Boolean:
+					this._defaultElementValue = false;
+					break;
+				case NITypeKind.String:
+					this._defaultElementValue = string.Empty;
+					break;
 				default:
 					this._defaultElementValue = 0;
 					break;
@@ -686,7 +692,10 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         foreach (object obj in array2)
                         {
                             string inputString = (string)obj;
-                            PrecisionDateTime.TryParse(inputString, dateTimeFormatInfo, DateTimeStyles.None, out PrecisionDateTime result);
+                            if (!PrecisionDateTime.TryParse(inputString, dateTimeFormatInfo, DateTimeStyles.None, out PrecisionDateTime result))
+                            {
+                                throw new FormatException(string.Format("Invalid timestamp - {0}", inputString));
+                            }
                             array3[num] = result;
                             num++;
                         }
@@ -987,6 +996,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 case LVNXGArrayType.Single:
                     return typeof(double);
                 case LVNXGArrayType.Double:
+                case LVNXGArrayType.Extended:
                     return typeof(double);
                 case LVNXGArrayType.ComplexSingle:
                     return typeof(ComplexSingle);
@@ -1356,13 +1366,14 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             {
                 switch (this.Type)
                 {
-                    case LVNXGArrayType.ComplexSingle:
+                    case LVNXGArrayType.ComplexSingle when obj is ComplexSingle:
                         {
                             ComplexSingle complexSingle = (ComplexSingle)obj;
                             imaginaryArray[num] = (double)complexSingle.Imaginary;
                             realArray[num] = (double)complexSingle.Real;
                             break;
                         }
+                    case LVNXGArrayType.ComplexSingle:
                     case LVNXGArrayType.ComplexDouble:
                         {
                             ComplexDouble complexDouble = (ComplexDouble)obj;
@@ -1691,6 +1702,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             {
                                 array2 = (ILVNXGClusterDataItem[])array;
                                 num3 = array.Length;
+                                Array.Resize(ref array2, (int)Math.Max(num, num3));
                             }
                             else
                             {
@@ -1739,6 +1751,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             {
                                 array2 = (ILVNXGClusterDataItem[])array;
                                 num3 = array.Length;
+                                Array.Resize(ref array2, (int)Math.Max(num, num3));
                             }
                             else
                             {
@@ -1907,7 +1920,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             if (!this._isReadOnly)
             {
                 Verifier.VerifyArgumentIsNotNull(realData, System.Reflection.MethodBase.GetCurrentMethod().GetParameters().ElementAt(0).Name);
-                Verifier.VerifyArgumentIsNotNull(imaginaryData, System.Reflection.MethodBase.GetCurrentMethod().GetParameters().ElementAt(0).Name);
+                Verifier.VerifyArgumentIsNotNull(imaginaryData, System.Reflection.MethodBase.GetCurrentMethod().GetParameters().ElementAt(1).Name);
                 this._currentValue = ComplexDouble.ComposeArray(realData, imaginaryData);
                 this._dataSource = DataSource.UserData;
                 return;
@@ -1971,7 +1984,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     }
                 }
                 this._dimSizes = dimensionSizes;
-                this._upperBounds = ((upperBounds.Length != 0) ? upperBounds : dimensionSizes);
+                this._upperBounds = ((upperBounds.Length != 0) ? upperBounds : dimensionSizes.Select(size => size - 1).ToArray());
                 this._lowerBounds = ((lowerBounds.Length != 0) ? lowerBounds : new long[this._dimSizes.Length]);
                 _arraySizeSet = true;
                 return;

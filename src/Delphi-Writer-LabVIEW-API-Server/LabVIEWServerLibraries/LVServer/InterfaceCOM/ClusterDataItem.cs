@@ -267,7 +267,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         public ILVNXGDataItem GetNthSubPropertyByName(string propertyName)
         {
             var index = _names.IndexOf(propertyName);
-            return _fields[index];
+            return index < 0 ? null : _fields[index];
         }
 
         public string GetNthSubPropertyName(int index)
@@ -312,7 +312,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         _fields[_fields.Length - 1] = new TimestampDataItem(_host, name, _isReadOnly, PrecisionDateTime.MinValue);
                         break;
                     case LVNXGDataItemType.Waveform:
-                        var lowerTypeName = typeName.ToLower();
+                        var lowerTypeName = typeName.ToLowerInvariant();
                         switch (lowerTypeName)
                         {
                             case "uint8analogwaveform":
@@ -338,10 +338,12 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 }
                 _names.Add(name);
                 NumItems = _fields.Length;
+                _fieldsCollection = null;
                 return _fields[_fields.Length - 1];
             }
             catch (Exception exception)
             {
+                Array.Resize(ref _fields, _names.Count);
                 Console.WriteLine(exception);
                 throw;
             }

@@ -81,7 +81,10 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 FullDateTimePattern = @"M/d/yyyy h:mm:ss.fff tt"
             };
 
-            PrecisionDateTime.TryParse(_currentValue, originalFormat, DateTimeStyles.None, out var currentValue);
+            if (!PrecisionDateTime.TryParse(_currentValue, originalFormat, DateTimeStyles.None, out var currentValue))
+            {
+                throw new FormatException(string.Format("Invalid timestamp - {0}", _currentValue));
+            }
             return currentValue;
         }
 
@@ -273,7 +276,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     switch (niTypeName)
                     {
                         case "Variant":
-                            return new VariantDataItem(_host, _document, name, _isReadOnly, getCurrentValue);
+                            return new VariantDataItem(_host, _document, name, _isReadOnly, getCurrentValue, value);
                         case "UInt8AnalogWaveform":
                         case "UInt16AnalogWaveform":
                         case "UInt32AnalogWaveform":
@@ -286,7 +289,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case "ComplexSingleAnalogWaveform":
                         case "DoubleAnalogWaveform":
                         case "SingleAnalogWaveform":
-                            return new WaveformDataItem(_host, _document, name, NITypeKind.Service, name,
+                            return new WaveformDataItem(_host, _document, name, NITypeKind.Service, niTypeName,
                                 _isReadOnly, getCurrentValue, value);
                         case "Path":
                             return new PathDataItem(_host, _document, name, _isReadOnly,
@@ -384,6 +387,16 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     case LVNXGDataItemType.Timestamp:
                         return new NIVariant(((TimestampDataItem)_currentValue).GetValueInternal(),
                             new NITypeFactory().Timestamp);
+                    case LVNXGDataItemType.Path:
+                        return new NIVariant(((PathDataItem)_currentValue).GetValueInternal(), new NITypeFactory().Path);
+                    case LVNXGDataItemType.Variant:
+                        return new NIVariant(((VariantDataItem)_currentValue).GetValueInternal(), new NITypeFactory().Variant);
+                    case LVNXGDataItemType.Waveform:
+                        var waveform = ((WaveformDataItem)_currentValue).GetWaveform();
+                        return new NIVariant(waveform, waveform.GetNIType());
+                    case LVNXGDataItemType.Array:
+                        var array = ((ArrayDataItem)_currentValue).GetCurrentValue(((ArrayDataItem)_currentValue).Type, false);
+                        return new NIVariant(array, array.GetNIType());
                     default:
                         throw new NotImplementedException();
                 }
@@ -429,7 +442,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         break;
                     case LVNXGDataItemType.Waveform:
                         {
-                            switch (typeName.ToLower())
+                            switch (typeName.ToLowerInvariant())
                             {
                                 case "uint8analogwaveform":
                                 case "uint16analogwaveform":
