@@ -297,6 +297,14 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
+        public void TheWaitForAFlagThatIsNeverSetEndsWithATimeout()
+        {
+            var wait = ThreadSafeFlag.WaitForAsync("Waiting for a flag", 100, () => false);
+            Assert.Same(wait, Task.WhenAny(wait, Task.Delay(10000)).Result);
+            Assert.StartsWith("Waiting for a flag; ", Assert.IsType<TimeoutException>(wait.Exception.InnerException).Message);
+        }
+
+        [Fact]
         public void TheWindowOfAVIThatRunsInAWindowIsClosedAfterTheRun()
         {
             var vi = Open("Window.gvi", Echo, "Reentrancy=\"NonReentrant\" RunInWindow=\"true\"", out string projectPath);

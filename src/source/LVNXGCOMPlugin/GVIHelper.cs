@@ -121,6 +121,7 @@ namespace NationalInstruments.LVNXG.COMServer
             base.DisposeManagedResources();
             _unregister?.Invoke();
             _unregister = null;
+            _event.Dispose();
         }
 
         #endregion
@@ -136,14 +137,14 @@ namespace NationalInstruments.LVNXG.COMServer
             [CallerLineNumber] int sourceLineNumber = 0
         )
         {
-            return WaitForAsync(() => message, timeout, func);
+            return WaitForAsync(() => message, timeout, func, memberName, sourceFilePath, sourceLineNumber);
         }
 
         /// <summary>
-        /// Waits asynchronously until the given condition becomes true, checking it again after each timeout.
+        /// Waits asynchronously until the given condition becomes true; throws a <see cref="TimeoutException"/> when the timeout elapses first.
         /// </summary>
         /// <param name="message">A message describing the wait, used when the timeout elapses.</param>
-        /// <param name="timeout">The amount of time to wait "in ms" before going back to check the condition.</param>
+        /// <param name="timeout">The amount of time to wait "in ms" for the condition.</param>
         /// <param name="func">A function to evaluate.</param>
         /// <returns>A task that completes once the condition is true.</returns>
         public static Task WaitForAsync(
@@ -155,7 +156,7 @@ namespace NationalInstruments.LVNXG.COMServer
             [CallerLineNumber] int sourceLineNumber = 0
         )
         {
-            return WaitForAsync(message, timeout, () => func().CompletedTaskFromBoolean());
+            return WaitForAsync(message, timeout, () => func().CompletedTaskFromBoolean(), memberName, sourceFilePath, sourceLineNumber);
         }
 
         public static async Task WaitForAsync(
@@ -186,12 +187,14 @@ namespace NationalInstruments.LVNXG.COMServer
                 else if (ReferenceEquals(finished, tasks[1]))
                 {
                     var failureMessage = message() + "; " + CombineFileInfo(memberName, sourceFilePath, sourceLineNumber);
+                    throw new TimeoutException(failureMessage);
                 }
                 delay = Math.Min(delay + 1, 10);
-                remainingTime = timeout;
+                remainingTime -= delay;
                 if (delay > remainingTime)
                 {
                     var failureMessage = message() + "; " + CombineFileInfo(memberName, sourceFilePath, sourceLineNumber);
+                    throw new TimeoutException(failureMessage);
                 }
                 await Task.Delay(delay);
             }
