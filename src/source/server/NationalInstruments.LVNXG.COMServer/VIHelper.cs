@@ -613,7 +613,7 @@ namespace NationalInstruments.LVNXG.COMServer
                                 else
                                 {
                                     DigitalWaveform waveform = new DigitalWaveform(0, 0);
-                                    if (!(controlValue is Dictionary<string, object>))
+                                    if (!(individualcontrolValue is Dictionary<string, object>))
                                     {
                                         throw new ArgumentException("The input data type must represent a waveform.");
                                     }
@@ -827,11 +827,17 @@ namespace NationalInstruments.LVNXG.COMServer
         /// </summary>
         internal static async Task<bool> RunAsync(this FunctionDefinition function, Dictionary<string, object> inputValues, bool breakonEntry, string componentName, string viFullDisplayName)
         {
-            var result = BeginRunCoreAsync(function, ExecutionValueUpdates.Update, breakonEntry, inputValues).Result;
-            //wait for VI to finish
-            await result.Item1.WaitUntilSet("Waiting for VI to finish running", 1000000);
-            // Dispose theTimeoutFlag that is no longer needed
-            result.Item1?.Dispose();
+            var result = await BeginRunCoreAsync(function, ExecutionValueUpdates.Update, breakonEntry, inputValues);
+            try
+            {
+                //wait for VI to finish
+                await result.Item1.WaitUntilSet("Waiting for VI to finish running", 1000000);
+            }
+            finally
+            {
+                // Dispose theTimeoutFlag that is no longer needed
+                result.Item1?.Dispose();
+            }
             return true;
         }
 
@@ -866,10 +872,19 @@ namespace NationalInstruments.LVNXG.COMServer
             // StartRun, we can abort this method before we start waiting on the ExecutionIdleFlag.
             var executionFinishedFlag = CreateExecutionIdleFlag(function, frontPanelValueUpdates);
 
-            using (var runStartedFlag = CreateExecutionRunningFlag(function))
+            try
             {
-                instructions.StartRun();
-                await runStartedFlag.WaitUntilSet("Waiting for function to start running", 1000000);
+                using (var runStartedFlag = CreateExecutionRunningFlag(function))
+                {
+                    instructions.StartRun();
+                    await runStartedFlag.WaitUntilSet("Waiting for function to start running", 1000000);
+                }
+            }
+            catch (Exception ex)
+            {
+                executionFinishedFlag.Dispose();
+                Console.WriteLine(ex);
+                throw;
             }
 
             return new Tuple<ThreadSafeFlag>(executionFinishedFlag);
