@@ -80,26 +80,29 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
-        public void SetDistrubutionTypeIsSavedWithTheComponent()
+        public void SetDistrubutionTypeChangesTheIndexedConfigurationAndIsSavedWithTheComponent()
         {
             string path = ComServerFixture.WriteProject(Configurations, ("Add.gvi", ProjectTests.Pass));
-            _fixture.Application.OpenProject(path).GetComponent("This Computer", Name).SetDistrubutionType(0, LVNXGBuildOutputType.GLibrary);
+            var component = _fixture.Application.OpenProject(path).GetComponent("This Computer", Name);
+            component.SetDistrubutionType(0, LVNXGBuildOutputType.Source);
+            component.SetDistrubutionType(1, LVNXGBuildOutputType.GLibrary);
+            Assert.Throws<ArgumentOutOfRangeException>(() => component.SetDistrubutionType(2, LVNXGBuildOutputType.Executable));
             ProjectTests.CloseProject(_fixture, path);
 
             _fixture.Application.OpenProject(path).GetComponent("This Computer", Name).GetBuildConfigurations(out _, out LVNXGBuildOutputType[] types, out _, out _);
-            Assert.Equal(new[] { LVNXGBuildOutputType.GLibrary, LVNXGBuildOutputType.GLibrary }, types);
+            Assert.Equal(new[] { LVNXGBuildOutputType.Source, LVNXGBuildOutputType.GLibrary }, types);
         }
 
         [Fact]
-        public void GetBuildConfigurationsListsThemWithTheFirstOnesOutput()
+        public void GetBuildConfigurationsListsThemWithTheirOutputs()
         {
-            var component = Open(Configurations, ("Add.gvi", ProjectTests.Pass));
+            var component = Open(Configurations + "<Configuration Name=\"Debug\" Subtype=\"G Library\" OutputDirectory=\"Debug\"/>", ("Add.gvi", ProjectTests.Pass));
             component.GetBuildConfigurations(out string[] names, out LVNXGBuildOutputType[] types, out string[] outputPaths, out string[] gllPaths);
-            string builds = Path.Combine(Path.GetDirectoryName(component.Path), "Builds");
-            Assert.Equal(new[] { "Library", "Sources" }, names);
-            Assert.Equal(new[] { LVNXGBuildOutputType.GLibrary, LVNXGBuildOutputType.Source }, types);
-            Assert.Equal(new[] { builds, null }, outputPaths);
-            Assert.Equal(new[] { Path.Combine(builds, "Library.gll"), null }, gllPaths);
+            string builds = Path.Combine(Path.GetDirectoryName(component.Path), "Builds"), debug = Path.Combine(Path.GetDirectoryName(component.Path), "Debug");
+            Assert.Equal(new[] { "Library", "Sources", "Debug" }, names);
+            Assert.Equal(new[] { LVNXGBuildOutputType.GLibrary, LVNXGBuildOutputType.Source, LVNXGBuildOutputType.GLibrary }, types);
+            Assert.Equal(new[] { builds, null, debug }, outputPaths);
+            Assert.Equal(new[] { Path.Combine(builds, "Library.gll"), null, Path.Combine(debug, "Library.gll") }, gllPaths);
         }
     }
 }

@@ -266,12 +266,12 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             try
             {
                 var configCount = ComponentDefinition.Configurations.Count();
-                if (index > configCount)
+                if (index < 0 || index >= configCount)
                 {
                     throw new ArgumentOutOfRangeException(nameof(index), $"Invalid Index value - {index}");
                 }
 
-                foreach (var configuration in ComponentDefinition.Configurations)
+                foreach (var configuration in ComponentDefinition.Configurations.Where((configuration, i) => i == index))
                 {
                     var currentBuildOutput = configuration.ComponentSubtype.XmlName switch
                     {
@@ -338,12 +338,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             break;
                     }
 
-                    if (i == 0)
-                    {
-                        var paths = ObtainOutputDirectory(configuration.Name).Result;
-                        outputPaths[i] = paths[0];
-                        gllPaths[i] = paths[1];
-                    }
+                    var paths = ObtainOutputDirectory(configuration.Name).Result;
+                    outputPaths[i] = paths[0];
+                    gllPaths[i] = paths[1];
                     i++;
                 }
             }
@@ -367,6 +364,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 await Host.ContinueOnUI();
                 var currentConfiguration = ComponentDefinition.Configurations.First(configuration => configuration.Name == configName);
                 var configurationReference = ComponentDefinition.ReferencingEnvoy.GetOwningComponentConfigurationReference();
+                var activeConfiguration = configurationReference.Configuration;
                 foreach (var configuration in ComponentDefinition.Configurations)
                 {
                     configurationReference.Configuration = configuration;
@@ -376,6 +374,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         paths[1] = ComponentDefinition.Host.GetSharedExportedValue<GLibraryComponentSubtype>().GetOutputTopLevelFilePath(currentConfiguration);
                     }
                 }
+                configurationReference.Configuration = activeConfiguration;
 
                 await Host.ContinueOnBackground(priority);
             }
