@@ -233,7 +233,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             }
 
             var viNamePtr = Utf8Marshaler.GetInstance(string.Empty).MarshalManagedToNative(viName);
-            return _openViReferenceContext(
+            var viReference = _openViReferenceContext(
                             context,
                             CInterfaceOpenReferenceFlags.AllowCallingPrivateVIs | CInterfaceOpenReferenceFlags.Hack,
                             viNamePtr,
@@ -241,6 +241,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             IntPtr.Zero,
                             IntPtr.Zero,
                             IntPtr.Zero);
+            Utf8Marshaler.GetInstance(string.Empty).CleanUpNativeData(viNamePtr);
+            return viReference;
         }
 
         /// <summary>
@@ -258,14 +260,17 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             }
 
             var componentNamePtr = Utf8Marshaler.GetInstance(string.Empty).MarshalManagedToNative(componentName);
-            return _getComponentByNameForCCode(
+            var componentReference = _getComponentByNameForCCode(
                         applicationReference,
                         componentNamePtr,
                         IntPtr.Zero,
                         IntPtr.Zero,
                         IntPtr.Zero);
+            Utf8Marshaler.GetInstance(string.Empty).CleanUpNativeData(componentNamePtr);
+            return componentReference;
         }
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate VIReference NCGOpenVIReferenceFromOutsideExecutionDelegate(
                 NativeLVContext context,
                 CInterfaceOpenReferenceFlags options,
