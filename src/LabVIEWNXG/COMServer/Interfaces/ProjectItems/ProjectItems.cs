@@ -73,14 +73,14 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                                       .Where(e => e.IsReferencedFileEnvoy());
             foreach (var envoy in envoys)
             {
-                UpdateProjectItemsHelper(envoy);
+                await UpdateProjectItemsHelper(envoy);
             }
             await ActivityHelpers.ContinueOnBackground(Host, priority, nameof(UpdateProjectItems));
 
             return true;
         }
 
-        private async void UpdateProjectItemsHelper(NationalInstruments.SourceModel.Envoys.Envoy envoy)
+        private async Task UpdateProjectItemsHelper(NationalInstruments.SourceModel.Envoys.Envoy envoy)
         {
             var docType = envoy.ModelDefinitionType.LocalName;
             switch (true)
@@ -99,7 +99,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         if (childEnvoys != null)
                             foreach (var child in childEnvoys)
                             {
-                                UpdateProjectItemsHelper(child);
+                                await UpdateProjectItemsHelper(child);
                             }
                         break;
                     }
@@ -113,7 +113,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         if (childEnvoys != null)
                             foreach (var child in childEnvoys)
                             {
-                                UpdateProjectItemsHelper(child);
+                                await UpdateProjectItemsHelper(child);
                             }
                         break;
                     }
@@ -127,7 +127,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         var lockedCompModelTemp = await envoy.LoadAsync();
                         foreach (var childEnvoy in envoy.GetAssociatedComponentDefinition().GetChildElements().OfType<NationalInstruments.SourceModel.Envoys.Envoy>())
                         {
-                            UpdateProjectItemsHelper(childEnvoy);
+                            await UpdateProjectItemsHelper(childEnvoy);
                         }
 
                         break;
