@@ -316,6 +316,15 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             Assert.True(shownDuringRun);
             Assert.False(Shown());
             vi.CleanupRuntimeReferences();
+
+            // A reentrant VI runs through its scripted caller VI: the window of that caller, when it runs in one, is closed too.
+            var clone = Open("WindowClone.gvi", Echo, "Reentrancy=\"PreallocatedClone\" RunInWindow=\"true\"", out string clonePath);
+            clone.ExecuteVI(clone.GetInputDataItemCollection(), NoPanel, false);
+            var caller = ProjectHost(clonePath).GetSharedExportedValue<IDocumentManager>().OpenDocuments.OfType<VIDocument>().Single(d => d.Envoy.Name.ToUserVisibleString() != "WindowClone.gvi");
+            caller.VirtualInstrument.RunInWindow = true;
+            clone.ExecuteVI(clone.GetInputDataItemCollection(), NoPanel, false);
+            Assert.DoesNotContain(System.Windows.Application.Current.Windows.OfType<PanelExecutionWindow>(), w => w.ExecutableFunction == caller.GetExecutableFunction(null));
+            clone.CleanupRuntimeReferences();
         }
     }
 }

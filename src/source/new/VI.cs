@@ -708,7 +708,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     await viDocument.VirtualInstrument.ReferencingEnvoy.DeployAsync();
                 }
 
-                ITopLevelExecutable executable = _viDocument.VirtualInstrument.GetExecutionService().MasterExecutable;
+                ITopLevelExecutable executable = viDocument.VirtualInstrument.GetExecutionService().MasterExecutable;
                 if ((_componentReference == ComponentReference.Invalid) && (executable != null))
                 {
                     LocalNativeExecutableFunction nativeExecutable = (LocalNativeExecutableFunction)executable;
@@ -722,7 +722,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 
                 var returnValue = await viDocument.VirtualInstrument.RunAsync(inputControlDictionary, breakonEntry, viDocument.Envoy.GetComponentName(), viDocument.Envoy.GetFullDisplayName());
 
-                if (_viDocument?.RunInWindow == true)
+                if (viDocument?.RunInWindow == true)
                 {
                     AsyncTaskPriority savedPriority = ActivityHelpers.CurrentThreadPriority.Priority;
                     await ActivityHelpers.ContinueOnUI(_host, "ExecuteVI2Async");
