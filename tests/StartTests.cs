@@ -32,8 +32,10 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
-        public void TheFactoryRefusesAggregationAndAnUnknownInterface()
+        public void TheFactoryGivesTheApplicationInterfaceAndRefusesAggregationAndAnUnknownInterface()
         {
+            var app = (ILVNXGApplication)Marshal.GetObjectForIUnknown(ComServerFixture.CreateInstance(IntPtr.Zero, typeof(ILVNXGApplication).GUID));
+            Assert.True(app.IsValid);
             var aggregation = Assert.Throws<COMException>(() => ComServerFixture.CreateInstance(new IntPtr(1), CommonGuids.IUnknown));
             Assert.Equal(CoreHResults.CLASS_E_NOAGGREGATION, aggregation.HResult);
             var unknown = Assert.ThrowsAny<Exception>(() => ComServerFixture.CreateInstance(IntPtr.Zero, Guid.NewGuid()));

@@ -350,7 +350,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 Marshal.ThrowExceptionForHR(CoreHResults.CLASS_E_NOAGGREGATION);
             }
 
-            if (riid == new Guid(LVNXGApplication.ClassId) || riid == CommonGuids.IDispatch || riid == CommonGuids.IUnknown)
+            if (riid == new Guid(LVNXGApplication.InterfaceId) || riid == CommonGuids.IDispatch || riid == CommonGuids.IUnknown)
             {
                 ppvObject = Marshal.GetComInterfaceForObject(new LVNXGApplication(), typeof(ILVNXGApplication));
 
