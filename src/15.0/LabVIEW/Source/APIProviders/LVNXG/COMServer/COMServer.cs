@@ -32,6 +32,10 @@ namespace NationalInstruments.LVNXG.COMServer
         {
             if (disposing)
             {
+                if (_cookieCOMServer != 0)
+                {
+                    NativeMethods.CoRevokeClassObject(_cookieCOMServer);
+                }
                 if (_gcTimer != null)
                 {
                     _gcTimer.Dispose();
@@ -57,8 +61,9 @@ namespace NationalInstruments.LVNXG.COMServer
             {
                 StartCOMServer();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex);
                 Cleanup();
             }
         }
