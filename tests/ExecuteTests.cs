@@ -315,6 +315,14 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
         }
 
         [Fact]
+        public void TheWaitForAFlagThatIsNeverSetEndsWithATimeout()
+        {
+            var wait = ThreadSafeFlag.WaitForAsync("Waiting for a flag", 100, () => false);
+            Assert.Same(wait, Task.WhenAny(wait, Task.Delay(10000)).Result);
+            Assert.StartsWith("Waiting for a flag; ", Assert.IsType<TimeoutException>(wait.Exception.InnerException).Message);
+        }
+
+        [Fact]
         public void TheWindowOfAVIThatRunsInAWindowIsClosedAfterTheRun()
         {
             var vi = Open("Window.gvi", Echo, "Reentrancy=\"NonReentrant\" RunInWindow=\"true\"", out string projectPath);
@@ -326,6 +334,15 @@ namespace NationalInstruments.LVNXG.COMServer.Tests
             Assert.True(shownDuringRun);
             Assert.False(Shown());
             vi.CleanupRuntimeReferences();
+
+            // A reentrant VI runs through its scripted caller VI: the window of that caller, when it runs in one, is closed too.
+            var clone = Open("WindowClone.gvi", Echo, "Reentrancy=\"PreallocatedClone\" RunInWindow=\"true\"", out string clonePath);
+            clone.ExecuteVI(clone.GetInputDataItemCollection(), NoPanel, false);
+            var caller = ProjectHost(clonePath).GetSharedExportedValue<IDocumentManager>().OpenDocuments.OfType<VIDocument>().Single(d => d.Envoy.Name.ToUserVisibleString() != "WindowClone.gvi");
+            caller.VirtualInstrument.RunInWindow = true;
+            clone.ExecuteVI(clone.GetInputDataItemCollection(), NoPanel, false);
+            Assert.DoesNotContain(System.Windows.Application.Current.Windows.OfType<PanelExecutionWindow>(), w => w.ExecutableFunction == caller.GetExecutableFunction(null));
+            clone.CleanupRuntimeReferences();
         }
     }
 }
