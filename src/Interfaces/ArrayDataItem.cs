@@ -286,7 +286,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 case NITypeKind.Enum:
                     this._mType = LVNXGArrayType.Enum;
                     break;
-                case NITypeKind.Waveform:
+                case NITypeKind.OpaqueIndirect:
                 case NITypeKind.Cluster:
                     this._mType = LVNXGArrayType.Cluster;
                     if (singleDataItem != null)
@@ -415,7 +415,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 			get
 			{
 				NITypeKind niTypeKind = this._niTypeKind;
-				if (niTypeKind != NITypeKind.VectorN)
+				if (niTypeKind != NITypeKind.Array)
 				{
 					return true;
 				}
@@ -425,7 +425,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 			{
 				if (!this._isReadOnly)
 				{
-					this._niTypeKind = (value ? NITypeKind.VectorFixedLength : NITypeKind.VectorN);
+					this._niTypeKind = (value ? NITypeKind.FixedSizeArray : NITypeKind.Array);
 					return;
 				}
 				throw new InvalidOperationException("Cannot set Value for readonly DataItem");

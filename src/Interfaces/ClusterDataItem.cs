@@ -121,15 +121,15 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
                     switch (type)
                     {
-                        case NITypeKind.Byte:
-                        case NITypeKind.DoubleFloat:
-                        case NITypeKind.ExtendedFloat:
+                        case NITypeKind.UInt8:
+                        case NITypeKind.Double:
+                        case NITypeKind.Extended:
                         case NITypeKind.Int16:
                         case NITypeKind.Int32:
                         case NITypeKind.Int64:
                         case NITypeKind.Int8:
                         case NITypeKind.Pointer:
-                        case NITypeKind.SingleFloat:
+                        case NITypeKind.Single:
                         case NITypeKind.UInt16:
                         case NITypeKind.UInt32:
                         case NITypeKind.UInt64:
@@ -177,7 +177,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             
                             break;
 
-                        case NITypeKind.Waveform:
+                        case NITypeKind.OpaqueIndirect:
                             switch (typeName)
                             {
                                 case "Variant":
@@ -297,7 +297,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 switch (itemType)
                 {
                     case LVNXGDataItemType.Number:
-                        _fields[_fields.Length - 1] = new NumberDataItem(_host, name, NITypeKind.DoubleFloat, _isReadOnly, 0);
+                        _fields[_fields.Length - 1] = new NumberDataItem(_host, name, NITypeKind.Double, _isReadOnly, 0);
                         break;
                     case LVNXGDataItemType.Boolean:
                         _fields[_fields.Length - 1] = new BooleanDataItem(_host, name, _isReadOnly, false);
@@ -327,7 +327,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             case "complexsingleanalogwaveform":
                             case "doubleanalogwaveform":
                             case "singleanalogwaveform":
-                                _fields[_fields.Length - 1] = new WaveformDataItem(_host, _document, name, NITypeKind.Waveform, typeName, _isReadOnly, false);
+                                _fields[_fields.Length - 1] = new WaveformDataItem(_host, _document, name, NITypeKind.OpaqueIndirect, typeName, _isReadOnly, false);
                                 break;
                             default:
                                 throw new ArgumentException($"Invalid typeName - {typeName}", nameof(typeName));

@@ -113,13 +113,13 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.Int16:
                         case NITypeKind.Int32:
                         case NITypeKind.Int64:
-                        case NITypeKind.Byte:
+                        case NITypeKind.UInt8:
                         case NITypeKind.UInt16:
                         case NITypeKind.UInt32:
                         case NITypeKind.UInt64:
-                        case NITypeKind.SingleFloat:
-                        case NITypeKind.DoubleFloat:
-                        case NITypeKind.ExtendedFloat:
+                        case NITypeKind.Single:
+                        case NITypeKind.Double:
+                        case NITypeKind.Extended:
                         case NITypeKind.ComplexSingle:
                         case NITypeKind.ComplexDouble:
 
@@ -142,7 +142,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.Cluster:
                             _fields.Add(new ClusterDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, niType, isReadOnly, getCurrentValue));
                             break;
-                        case NITypeKind.Waveform:
+                        case NITypeKind.OpaqueIndirect:
 
                             switch (typeName)
                             {

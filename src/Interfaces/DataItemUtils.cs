@@ -42,7 +42,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 case NITypeKind.String:
                     return LVNXGDataItemType.String;
                 case NITypeKind.Array:
-                case NITypeKind.ArrayOfType:
+                case NITypeKind.FixedSizeArray:
                     return LVNXGDataItemType.Array;
                 case NITypeKind.Enum:
                     return LVNXGDataItemType.Enum;
@@ -156,7 +156,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             isReadOnly: isReadOnly,
                             getCurrentValue: getCurrentValue);
 
-                case NITypeKind.ArrayOfType:
+                case NITypeKind.FixedSizeArray:
                     return new ArrayDataItem(
                             host,
                             document,

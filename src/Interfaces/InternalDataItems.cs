@@ -269,10 +269,10 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     return new StringDataItem(_host, name, _isReadOnly, (string)value);
 
                 case NITypeKind.Array:
-                case NITypeKind.Fixed: // Both Fixed and Array types are handled together by ArrayDataItem
+                case NITypeKind.FixedSizeArray: // Both FixedSizeArray and Array types are handled together by ArrayDataItem
                     return new ArrayDataItem(host, document, name, niTypeKind, isReadOnly, getCurrentValue, value, arrayElementTypeKind);
 
-                case NITypeKind.Service:
+                case NITypeKind.OpaqueIndirect:
                     switch (niTypeName)
                     {
                         case "Variant":
@@ -289,7 +289,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case "ComplexSingleAnalogWaveform":
                         case "DoubleAnalogWaveform":
                         case "SingleAnalogWaveform":
-                            return new WaveformDataItem(_host, _document, name, NITypeKind.Service, niTypeName,
+                            return new WaveformDataItem(_host, _document, name, NITypeKind.OpaqueIndirect, niTypeName,
                                 _isReadOnly, getCurrentValue, value);
                         case "Path":
                             return new PathDataItem(_host, _document, name, _isReadOnly,
@@ -456,7 +456,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 case "complexsingleanalogwaveform":
                                 case "doubleanalogwaveform":
                                 case "singleanalogwaveform":
-                                    dataItem = new WaveformDataItem(_host, _document, Name, NITypeKind.Service, typeName, _isReadOnly, false);
+                                    dataItem = new WaveformDataItem(_host, _document, Name, NITypeKind.OpaqueIndirect, typeName, _isReadOnly, false);
                                     break;
                                 default:
                                     throw new ArgumentException(string.Format("Invalid typeName - {0}", typeName));

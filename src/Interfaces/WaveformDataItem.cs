@@ -82,35 +82,35 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
                 case "UInt8AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.U8);
+                        _isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.UInt8);
                     break;
                 case "UInt16AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new UInt16[] { }, NITypeKind.U16);
+                        _isReadOnly, getCurrentValue, new UInt16[] { }, NITypeKind.UInt16);
                     break;
                 case "UInt32AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new UInt32[] { }, NITypeKind.U32);
+                        _isReadOnly, getCurrentValue, new UInt32[] { }, NITypeKind.UInt32);
                     break;
                 case "UInt64AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new UInt64[] { }, NITypeKind.U64);
+                        _isReadOnly, getCurrentValue, new UInt64[] { }, NITypeKind.UInt64);
                     break;
                 case "Int8AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new sbyte[] { }, NITypeKind.I8);
+                        _isReadOnly, getCurrentValue, new sbyte[] { }, NITypeKind.Int8);
                     break;
                 case "Int16AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new Int16[] { }, NITypeKind.I16);
+                        _isReadOnly, getCurrentValue, new Int16[] { }, NITypeKind.Int16);
                     break;
                 case "Int32AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new Int32[] { }, NITypeKind.I32);
+                        _isReadOnly, getCurrentValue, new Int32[] { }, NITypeKind.Int32);
                     break;
                 case "Int64AnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
-                        _isReadOnly, getCurrentValue, new Int64[] { }, NITypeKind.I64);
+                        _isReadOnly, getCurrentValue, new Int64[] { }, NITypeKind.Int64);
                     break;
                 case "ComplexDoubleAnalogWaveform":
                     _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
@@ -196,7 +196,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
                             doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.U8);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt8);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -209,7 +209,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.U16);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt16);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -222,7 +222,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.U32);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt32);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -235,7 +235,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.U64);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt64);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -248,7 +248,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.I8);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int8);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -261,7 +261,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.I16);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int16);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -274,7 +274,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.I32);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int32);
                             _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
                             break;
@@ -288,7 +288,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
                                 doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.I64);
+                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int64);
                             _fields[3] = new ArrayDataItem(_host,
                                 doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);
@@ -363,7 +363,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
                                 doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.U8);
+                                isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.UInt8);
                             _fields[3] = new ArrayDataItem(_host,
                                 doc, _names[3], NITypeKind.Array,
                                 isReadOnly, item.ExtendedProperties);

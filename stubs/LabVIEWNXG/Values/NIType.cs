@@ -12,11 +12,7 @@ namespace NationalInstruments.DataTypes
         Unknown = 0,
         Boolean, String, Int8, Int16, Int32, Int64, UInt8, UInt16, UInt32, UInt64, Single, Double, Extended,
         ComplexSingle, ComplexDouble, ComplexExtended, SingleTimeInterval, DoubleTimeInterval, CurrencyTimeInterval,
-        Array, FixedSizeArray, Cluster, Enum, Field, Pointer, OpaqueIndirect,
-        Byte = UInt8, SingleFloat = Single, DoubleFloat = Double, ExtendedFloat = Extended,
-        U8 = UInt8, U16 = UInt16, U32 = UInt32, U64 = UInt64, I8 = Int8, I16 = Int16, I32 = Int32, I64 = Int64,
-        Waveform = OpaqueIndirect, Service = OpaqueIndirect, VectorN = Array,
-        VectorFixedLength = FixedSizeArray, Fixed = FixedSizeArray, ArrayOfType = FixedSizeArray
+        Array, FixedSizeArray, Cluster, Enum, Field, Pointer, OpaqueIndirect
     }
 
     // Text form (used in the stand-in's VI files), parsed by Parse and given back by ToString:
