@@ -223,7 +223,7 @@ namespace NationalInstruments.LVNXG.COMServer
             var virtualInstrument = ((VIDocument)document).VirtualInstrument;
             var asyncTaskPriority = ActivityHelpers.CurrentThreadPriority.Priority;
             await ActivityHelpers.ContinueOnUI(host, nameof(SetControlValues));
-            Exception javaException = null;
+            Exception capturedException = null;
             try
             {
                 try
@@ -249,14 +249,14 @@ namespace NationalInstruments.LVNXG.COMServer
             }
             catch (Exception ex)
             {
-                javaException = ex;
+                capturedException = ex;
             }
             await ActivityHelpers.ContinueOnBackground(host, asyncTaskPriority, nameof(SetControlValues));
-            if (javaException != null)
+            if (capturedException != null)
             {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(javaException).Throw();
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(capturedException).Throw();
             }
-            javaException = null;
+            capturedException = null;
             return true;
         }
 

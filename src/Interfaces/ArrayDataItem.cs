@@ -171,7 +171,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             Array array = null;
             VirtualInstrument vi = ((VIDocument)this._document).VirtualInstrument;
             NationalInstruments.MocCommon.SourceModel.DataItem singleDataItem = vi.MatchingDataItems(this.Name).FirstOrDefault<NationalInstruments.MocCommon.SourceModel.DataItem>();
-            ClusterFieldCollection temp = null;
+            ClusterFieldCollection clusterFields = null;
             if (!hasData)
             {
                 if (shouldInitDefalutValueItems && singleDataItem != null)
@@ -187,12 +187,12 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     }
                 }
                 array = VIHelper.GetDataItemValue(vi, this.Name, getCurrentValue) as Array;
-                temp = VIHelper.GetDataItemValue(vi, this.Name, getCurrentValue) as ClusterFieldCollection;
+                clusterFields = VIHelper.GetDataItemValue(vi, this.Name, getCurrentValue) as ClusterFieldCollection;
             }
             else
             {
                 array = this._currentValue as Array;
-                temp = this._currentValue as ClusterFieldCollection;
+                clusterFields = this._currentValue as ClusterFieldCollection;
             }
             await this._host.ContinueOnBackground(priority, "Init");
             if (array != null)
@@ -208,16 +208,16 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     this._lowerBounds[i] = (long)array.GetLowerBound(i);
                 }
             }
-            else if (temp != null)
+            else if (clusterFields != null)
             {
-                int rank = ListHelper.GetRank(temp);
+                int rank = ListHelper.GetRank(clusterFields);
                 Array.Resize<long>(ref this._dimSizes, rank);
                 Array.Resize<long>(ref this._upperBounds, rank);
                 Array.Resize<long>(ref this._lowerBounds, rank);
                 for (int j = 0; j < rank; j++)
                 {
-                    this._dimSizes[j] = ListHelper.GetLength(temp, j);
-                    this._upperBounds[j] = ListHelper.GetUpperBound(temp, j);
+                    this._dimSizes[j] = ListHelper.GetLength(clusterFields, j);
+                    this._upperBounds[j] = ListHelper.GetUpperBound(clusterFields, j);
                     this._lowerBounds[j] = 0L;
                 }
             }

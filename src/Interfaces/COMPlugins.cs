@@ -20,7 +20,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         /// MEF container.
         /// </summary>
         [Import(typeof(IVisionNXGUtilities))]
-        internal IVisionNXGUtilities ScriptingEngine { get; set; }
+        internal IVisionNXGUtilities VisionNxgUtilities { get; set; }
 
         /// <summary>
         /// Imports the <see cref="ITestStandNXGUtilities"/> instance. Only one instance should exist in the current
@@ -42,8 +42,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         [return: MarshalAs(UnmanagedType.IUnknown)]
         public object GetVisionNXGCOMPlugin()
         {
-            return ScriptingEngine ??
-                   (ScriptingEngine =
+            return VisionNxgUtilities ??
+                   (VisionNxgUtilities =
                     COMServerInitializer.LastHost.GetExports<IVisionNXGUtilities>().First().Value);
         }
 

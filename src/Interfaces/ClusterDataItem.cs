@@ -136,8 +136,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.ComplexSingle:
                         case NITypeKind.ComplexDouble:
                             {
-                                var numberTestValue = _holdsDictonary ? _dictionary[item.Name] : clusterValues[item.Name];
-                                fields.Add(new NumberDataItem(_host, item.Name, type, isReadOnly, numberTestValue));
+                                var numberValue = _holdsDictonary ? _dictionary[item.Name] : clusterValues[item.Name];
+                                fields.Add(new NumberDataItem(_host, item.Name, type, isReadOnly, numberValue));
                                 break;
                             }
 
@@ -148,15 +148,15 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             break;
                         case NITypeKind.Boolean:
                             {
-                                var booleanTestValue = _holdsDictonary ? (bool)_dictionary[item.Name] : (bool)clusterValues[item.Name];
-                                fields.Add(new BooleanDataItem(_host, item.Name, isReadOnly, booleanTestValue));
+                                var booleanValue = _holdsDictonary ? (bool)_dictionary[item.Name] : (bool)clusterValues[item.Name];
+                                fields.Add(new BooleanDataItem(_host, item.Name, isReadOnly, booleanValue));
                             }
 
                             break;
                         case NITypeKind.String:
                             {
-                                var stringTestValue = _holdsDictonary ? (string)_dictionary[item.Name] : (string)clusterValues[item.Name];
-                                fields.Add(new StringDataItem(_host, item.Name, isReadOnly, stringTestValue));
+                                var stringValue = _holdsDictonary ? (string)_dictionary[item.Name] : (string)clusterValues[item.Name];
+                                fields.Add(new StringDataItem(_host, item.Name, isReadOnly, stringValue));
                             }
                             break;
                         case NITypeKind.Array:
@@ -166,13 +166,13 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         case NITypeKind.Cluster:
                             if (!_holdsDictonary)
                             {
-                                var clusterValueTestValue = (ICluster) clusterValues[item.Name];
-                                fields.Add(new ClusterDataItem(_host, _document, item.Name, niType, isReadOnly, getCurrentValue,clusterValueTestValue));
+                                var clusterValue = (ICluster) clusterValues[item.Name];
+                                fields.Add(new ClusterDataItem(_host, _document, item.Name, niType, isReadOnly, getCurrentValue,clusterValue));
                             }
                             else
                             {
-                                var clusterValueTestValue = (ExtendedPropertyDictionary)_dictionary[item.Name];
-                                fields.Add(new ClusterDataItem(_host, _document, item.Name, isReadOnly, clusterValueTestValue));
+                                var clusterValue = (ExtendedPropertyDictionary)_dictionary[item.Name];
+                                fields.Add(new ClusterDataItem(_host, _document, item.Name, isReadOnly, clusterValue));
                             }
                             
                             break;
@@ -201,8 +201,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 case "Tag":
                                 case "Refnum":
                                 case "TagRefnum":
-                                    var refTestValue = _holdsDictonary ? VIHelper.GetControlValues(_host, _document, new List<string> { item.Name }, getCurrentValue).Result[item.Name] : clusterValues[item.Name];
-                                    fields.Add(new RefnumDataItem(_host, _document, item.Name, isReadOnly, refTestValue, typeName));
+                                    var refnumValue = _holdsDictonary ? VIHelper.GetControlValues(_host, _document, new List<string> { item.Name }, getCurrentValue).Result[item.Name] : clusterValues[item.Name];
+                                    fields.Add(new RefnumDataItem(_host, _document, item.Name, isReadOnly, refnumValue, typeName));
                                     break;
                                 case "AutomationRefnum":
                                     fields.Add(new COMReferenceDataItem(_host,_document,item.Name, isReadOnly, null));

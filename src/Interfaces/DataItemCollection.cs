@@ -166,8 +166,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                                 case "Tag":
                                 case "Refnum":
                                 case "TagRefnum":
-                                    var refTestValue = VIHelper.GetControlValues(_host, _document, new List<string> { connectorPaneTerminal.Parameter.Name }, getCurrentValue).Result[connectorPaneTerminal.Parameter.Name];
-                                    _fields.Add(new RefnumDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, refTestValue, typeName));
+                                    var refnumValue = VIHelper.GetControlValues(_host, _document, new List<string> { connectorPaneTerminal.Parameter.Name }, getCurrentValue).Result[connectorPaneTerminal.Parameter.Name];
+                                    _fields.Add(new RefnumDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, refnumValue, typeName));
                                     break;
                                 case "AutomationRefnum":
                                     _fields.Add(new COMReferenceDataItem(_host, _document, connectorPaneTerminal.Parameter.Name, isReadOnly, null));
@@ -277,23 +277,23 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         switch (((ArrayDataItem)field).Type)
                         {
                             case LVNXGArrayType.Cluster:
-                                var valueList1 = new List<Dictionary<string, object>>(((Array)value).Length);
+                                var clusterValueList = new List<Dictionary<string, object>>(((Array)value).Length);
 
-                                var data = (ILVNXGClusterDataItem[])value;
-                                foreach (var element in data)
+                                var clusters = (ILVNXGClusterDataItem[])value;
+                                foreach (var element in clusters)
                                 {
-                                     valueList1.Add(GetControlValuesInternal(((DataItemCollection) element.GetItems())._fields, getCurrentValue));
+                                     clusterValueList.Add(GetControlValuesInternal(((DataItemCollection) element.GetItems())._fields, getCurrentValue));
                                 }
-                                value = valueList1;
+                                value = clusterValueList;
                                 break;
                             case LVNXGArrayType.Waveform:
-                                var valueList2 = new List<Dictionary<string, object>>(((Array)value).Length);
-                                var data2 = (ILVNXGClusterDataItem[])value;
-                                foreach (var element in data2)
+                                var waveformValueList = new List<Dictionary<string, object>>(((Array)value).Length);
+                                var waveforms = (ILVNXGClusterDataItem[])value;
+                                foreach (var element in waveforms)
                                 {
-                                    valueList2.Add(GetControlValuesInternal(((DataItemCollection)element.GetItems())._fields, getCurrentValue));
+                                    waveformValueList.Add(GetControlValuesInternal(((DataItemCollection)element.GetItems())._fields, getCurrentValue));
                                 }
-                                value = valueList2;
+                                value = waveformValueList;
                                 break;
                         }
                         break;

@@ -35,9 +35,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             _currentValue = currentValue.ToLocalTime().ToString(@"M/d/yyyy h:mm:ss.fff tt", CultureInfo.InvariantCulture);
         }
 
-        internal TimestampDataItem(ICompositionHost mHost, Document document, string name, bool isReadOnly, bool getCurrentValue)
+        internal TimestampDataItem(ICompositionHost host, Document document, string name, bool isReadOnly, bool getCurrentValue)
         {
-            _host = mHost;
+            _host = host;
             _document = document;
             Name = name;
             _isReadOnly = isReadOnly;

@@ -10,7 +10,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
     /// </summary>
     internal class NativeCInteface
     {
-        private readonly NativeExecutionLibrary _libraryUnderTest = NativeExecutionLibrary.Instance;
+        private readonly NativeExecutionLibrary _nativeExecutionLibrary = NativeExecutionLibrary.Instance;
         private CInterfaceFunctionTable _functionTable;
 
         #region Delegates
@@ -183,7 +183,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         /// </summary>
         internal void InitializeCInterfaceFunctionTable()
         {
-            var functionTablePointer = ((NCGLibrary)_libraryUnderTest).NativeInstance.LoadFunction<GetCInterfaceFunctionTableDelegate>("GetCInterfaceFunctionTable")();
+            var functionTablePointer = ((NCGLibrary)_nativeExecutionLibrary).NativeInstance.LoadFunction<GetCInterfaceFunctionTableDelegate>("GetCInterfaceFunctionTable")();
             _functionTable = (CInterfaceFunctionTable)Marshal.PtrToStructure(functionTablePointer, typeof(CInterfaceFunctionTable));
         }
 

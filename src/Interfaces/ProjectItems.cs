@@ -53,11 +53,11 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         }
         public ILVNXGProjectItem GetItemByName(string itemName)
         {
-            foreach (var nameIndex in _projectItems)
+            foreach (var envoy in _projectItems)
             {
-                if (nameIndex.Name.Equals(new QualifiedName(itemName)))
+                if (envoy.Name.Equals(new QualifiedName(itemName)))
                 {
-                    return new ProjectItem(Host, DocumentManager, this.Project, nameIndex);
+                    return new ProjectItem(Host, DocumentManager, this.Project, envoy);
                 }
             }
             throw new ArgumentOutOfRangeException(itemName, "Project Item not found");

@@ -394,19 +394,19 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
                 if (returnResult == LVNXGVIStates.Unknown)
                 {
-                    var isRunnableMachine = viDocument.GetExecutableFunction(viDocument.ActiveClonePath);
-                    if (isRunnableMachine != null)
+                    var executableFunction = viDocument.GetExecutableFunction(viDocument.ActiveClonePath);
+                    if (executableFunction != null)
                     {
-                        if (isRunnableMachine.CurrentSimpleExecutionState.IsIdle())
+                        if (executableFunction.CurrentSimpleExecutionState.IsIdle())
                         {
                             await viDocument.Envoy.WaitForVIToCompileAsync();
                             returnResult = LVNXGVIStates.Idle;
                         }
-                        else if (isRunnableMachine.CurrentSimpleExecutionState.IsRunningTopLevel())
+                        else if (executableFunction.CurrentSimpleExecutionState.IsRunningTopLevel())
                         {
                             returnResult = LVNXGVIStates.Running;
                         }
-                        else if (isRunnableMachine.CurrentSimpleExecutionState.IsReserved())
+                        else if (executableFunction.CurrentSimpleExecutionState.IsReserved())
                         {
                             returnResult = LVNXGVIStates.Reserved;
                         }
@@ -614,29 +614,29 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
                 if (reentrancy == FunctionReentrancy.NonReentrant)
                 {
-                    Mutex mutuex = new Mutex(false, _viDocument.Envoy.MakeAbsoluteQualifiedName().ToString());
+                    Mutex mutex = new Mutex(false, _viDocument.Envoy.MakeAbsoluteQualifiedName().ToString());
 
                     try
                     {
-                        if (mutuex.WaitOne(-1))
+                        if (mutex.WaitOne(-1))
                         {
                             try
                             {
-                                var fRes = ExecuteVI2Async(_viDocument, inputs, breakonEntry).Result;
+                                var fRes = ExecuteVIAsync(_viDocument, inputs, breakonEntry).Result;
                                 var returnValue = new DataItemCollection(_host, _viDocument, true, ParameterCallDirection.Output, true);
                                 return returnValue;
                             }
                             finally
                             {
-                                mutuex.ReleaseMutex();
+                                mutex.ReleaseMutex();
                             }
                         }
                     }
                     finally
                     {
-                        if (mutuex != null)
+                        if (mutex != null)
                         {
-                            ((IDisposable)mutuex).Dispose();
+                            ((IDisposable)mutex).Dispose();
                         }
                     }
 
@@ -655,7 +655,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
                         if (_scriptedVIDocument != null)
                         {
-                            var fRes = ExecuteVI2Async(_scriptedVIDocument, inputs, breakonEntry).Result;
+                            var fRes = ExecuteVIAsync(_scriptedVIDocument, inputs, breakonEntry).Result;
                             return new DataItemCollection(_host, _scriptedVIDocument, true, ParameterCallDirection.Output, true);
                         }
                     }
@@ -696,7 +696,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             return component;
         }
 
-        private async Task<bool> ExecuteVI2Async(VIDocument viDocument, ILVNXGDataItemCollection inputs, bool breakonEntry)
+        private async Task<bool> ExecuteVIAsync(VIDocument viDocument, ILVNXGDataItemCollection inputs, bool breakonEntry)
         {
             try
             {
@@ -725,9 +725,9 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 if (viDocument?.RunInWindow == true)
                 {
                     AsyncTaskPriority savedPriority = ActivityHelpers.CurrentThreadPriority.Priority;
-                    await ActivityHelpers.ContinueOnUI(_host, "ExecuteVI2Async");
+                    await ActivityHelpers.ContinueOnUI(_host, "ExecuteVIAsync");
                     System.Linq.Enumerable.OfType<PanelExecutionWindow>(Application.Current.Windows).FirstOrDefault(w => w.ExecutableFunction == executable)?.CloseWhenPossible();
-                    await ActivityHelpers.ContinueOnBackground(_host, savedPriority, "ExecuteVI2Async");
+                    await ActivityHelpers.ContinueOnBackground(_host, savedPriority, "ExecuteVIAsync");
                 }
                 
                 return true;
