@@ -91,7 +91,7 @@ namespace NationalInstruments.LVNXG.COMServer
 
         private void StartCOMServer()
         {
-            var lvNXGAppGuid = new Guid("DC26CFDE-9DF1-4432-9584-F4B6726EB16C");
+            var lvNXGAppGuid = new Guid(LVNXGApplication.ClassId);
             int hr = NativeMethods.CoRegisterClassObject(ref lvNXGAppGuid, new LVNXGApplicationClassFactory(), CLSCTX.LOCAL_SERVER,
                 REGCLS.MULTIPLEUSE | REGCLS.SUSPENDED, out _cookieCOMServer);
             if (hr != 0)

@@ -1056,8 +1056,7 @@ namespace NationalInstruments.LVNXG.COMServer
             {
                 throw new ArgumentException("Did not find an accessor named: " + accessorName, nameof(accessorName));
             }
-            string compiledName = accessor.CompiledName;
-            return compiledName;
+            return accessor.CompiledName;
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ namespace NationalInstruments.LVNXG.COMServer.ExternalCode
     internal static class NativeMethods
     {
         internal const int SW_RESTORE = 9;
-        internal const int SwRestore = SW_RESTORE;
 
         [DllImport("ole32.dll")]
         internal static extern int CoRegisterClassObject(ref Guid rclsid, [MarshalAs(UnmanagedType.IUnknown)] object pUnk, CLSCTX dwClsContext, REGCLS flags, out uint lpdwRegister);

@@ -86,7 +86,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 			this.DataItemTypeName = this._arrayElementTypeKindName;
 			this._currentValue = arrayValue;
 			this._dataSource = DataSource.InternalStoredData;
-			this.Init(false, getCurrentValue, true).Result.ToString();
+			_ = this.Init(false, getCurrentValue, true).Result;
 		}
 
 		internal ArrayDataItem(ICompositionHost host, NationalInstruments.Shell.Document document, string name, NITypeKind niTypeKind, bool isReadOnly, bool getCurrentValue)
@@ -99,7 +99,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 			this._isReadOnly = isReadOnly;
 			this._getCurrentValue = getCurrentValue;
 			this._dataSource = DataSource.CompiledVI;
-			this.Init(true, getCurrentValue, false).Result.ToString();
+			_ = this.Init(true, getCurrentValue, false).Result;
 		}
 
 		internal ArrayDataItem(ICompositionHost host, NationalInstruments.Shell.Document document, string name, NITypeKind niTypeKind, bool isReadOnly, bool getCurrentValue, object value, NITypeKind arrayElementTypeKind)
@@ -134,7 +134,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 					this._defaultElementValue = 0;
 					break;
 			}
-			this.Init(true, getCurrentValue, true).Result.ToString();
+			_ = this.Init(true, getCurrentValue, true).Result;
 		}
 
 		internal ArrayDataItem(ICompositionHost host, NationalInstruments.Shell.Document document, string name, NITypeKind niTypeKind, bool isReadOnly, ExtendedPropertyDictionary dictonary)
@@ -150,7 +150,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 			this._dataSource = DataSource.ClusterArray;
 			this._arrayElementTypeKind = NITypeKind.Cluster;
 			this._defaultElementValue = 0;
-			this.Init(true, false, true).Result.ToString();
+			_ = this.Init(true, false, true).Result;
 		}
 
 		private async Task<bool> Init(bool shouldInitDefalutValueItems, bool getCurrentValue, bool hasData)
@@ -161,8 +161,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 Array.Resize(ref this._upperBounds, 1);
                 Array.Resize(ref this._lowerBounds, 1);
                 this._lowerBounds[0] = 0L;
-                this._upperBounds[0] = (long)(this._dictionary.Count - 1);
-                this._dimSizes[0] = (long)this._dictionary.Count;
+                this._upperBounds[0] = this._dictionary.Count - 1;
+                this._dimSizes[0] = this._dictionary.Count;
                 this._mType = LVNXGArrayType.Cluster;
                 return true;
             }
@@ -204,8 +204,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 for (int i = 0; i < rank; i++)
                 {
                     this._dimSizes[i] = array.GetLength(i);
-                    this._upperBounds[i] = (long)array.GetUpperBound(i);
-                    this._lowerBounds[i] = (long)array.GetLowerBound(i);
+                    this._upperBounds[i] = array.GetUpperBound(i);
+                    this._lowerBounds[i] = array.GetLowerBound(i);
                 }
             }
             else if (clusterFields != null)
@@ -1369,8 +1369,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     case LVNXGArrayType.ComplexSingle when obj is ComplexSingle:
                         {
                             ComplexSingle complexSingle = (ComplexSingle)obj;
-                            imaginaryArray[num] = (double)complexSingle.Imaginary;
-                            realArray[num] = (double)complexSingle.Real;
+                            imaginaryArray[num] = complexSingle.Imaginary;
+                            realArray[num] = complexSingle.Real;
                             break;
                         }
                     case LVNXGArrayType.ComplexSingle:
@@ -1561,7 +1561,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 }
                 return array2;
             }
-            num = Math.Max((long)array.Length, num);
+            num = Math.Max(array.Length, num);
             ILVNXGVariantDataItem[] array3 = new ILVNXGVariantDataItem[num];
             int num3 = 0;
             foreach (object value in array)
@@ -1613,7 +1613,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 }
                 return items;
             }
-            num = Math.Max((long)array.Length, this.CalculateNumElements());
+            num = Math.Max(array.Length, this.CalculateNumElements());
             array2 = new ILVNXGVariantDataItem[num];
             foreach (object obj in array)
             {
@@ -1654,7 +1654,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     elements[i] = new ClusterDataItem(this._host, this._document, keys[i], this._isReadOnly, extendedValue);
                     i++;
                 }
-                if (num <= (long)this._dictionary.Count)
+                if (num <= this._dictionary.Count)
                 {
                     return elements;
                 }
@@ -1708,7 +1708,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             {
                                 foreach (object value in array)
                                 {
-                                    if ((long)num2 >= num)
+                                    if (num2 >= num)
                                     {
                                         break;
                                     }
@@ -1723,7 +1723,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         {
                             foreach (ICluster cluster in clusterFieldCollection)
                             {
-                                if ((long)num2 >= num)
+                                if (num2 >= num)
                                 {
                                     break;
                                 }
@@ -1733,10 +1733,10 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             }
                             num3 = ListHelper.GetLength(clusterFieldCollection);
                         }
-                        if (num > (long)num3)
+                        if (num > num3)
                         {
                             num2 = num3;
-                            while ((long)num2 < num)
+                            while (num2 < num)
                             {
                                 array2[num2] = new ClusterDataItem(this._host, this._document, this.Name,
                                     this._arrayElementType, this._isReadOnly, this._getCurrentValue, this._defaultElementValue as ICluster);
@@ -1757,7 +1757,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             {
                                 foreach (object value in array)
                                 {
-                                    if ((long)num2 >= num)
+                                    if (num2 >= num)
                                     {
                                         break;
                                     }
@@ -1773,7 +1773,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         {
                             foreach (ICluster cluster in clusterFieldCollection)
                             {
-                                if ((long)num2 >= num)
+                                if (num2 >= num)
                                 {
                                     break;
                                 }
@@ -1784,10 +1784,10 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             }
                             num3 = ListHelper.GetLength(clusterFieldCollection);
                         }
-                        if (num > (long)num3)
+                        if (num > num3)
                         {
                             num2 = num3;
-                            while ((long)num2 < num)
+                            while (num2 < num)
                             {
                                 array2[num2] = new WaveformDataItem(this._host, this._document, this.Name,
                                     this._niTypeKind, this._arrayElementTypeKindName, this._isReadOnly,
@@ -1995,7 +1995,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         private long CalculateNumElements()
         {
             long num = this._dimSizes[0];
-            for (long num2 = 1L; num2 < (long)this._dimSizes.Length; num2 += 1L)
+            for (long num2 = 1L; num2 < this._dimSizes.Length; num2 += 1L)
             {
                 num *= this._dimSizes[num2];
             }

@@ -203,7 +203,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     this._terminalsCollection.Add(item.Name, terminal);
                     i++;
                 }
-                await ActivityHelpers.ContinueOnBackground(Host, (AsyncTaskPriorityToken)priority, "UpdateConectedTerminalsList");
+                await ActivityHelpers.ContinueOnBackground(Host, priority, "UpdateConectedTerminalsList");
             }
             catch (Exception ex)
             {

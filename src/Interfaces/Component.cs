@@ -62,7 +62,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
         {
             try
             {
-                bool bOpened = OpenComponentAsync().Result;
+                _ = OpenComponentAsync().Result;
             }
             catch (Exception ex)
             {

@@ -61,9 +61,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 }
                  
 
-                var result = date.ToLocalTime()
+                _currentValue = date.ToLocalTime()
                     .ToString(@"M/d/yyyy h:mm:ss.fff tt", CultureInfo.InvariantCulture);
-                _currentValue = result;
                 return true;
             }
             catch (Exception ex)

@@ -105,17 +105,17 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 switch (Type)
                 {
                     case LVNXGNumberType.Int8:
-                        result = 127;
+                        result = sbyte.MaxValue;
                         break;
                     case LVNXGNumberType.Int16:
-                        result = 32767;
+                        result = short.MaxValue;
                         break;
                     case LVNXGNumberType.Int32:
-                        result = 2147483647;
+                        result = int.MaxValue;
                         break;
                     case LVNXGNumberType.Int64:
                     default:
-                        result = 9223372036854775807;
+                        result = long.MaxValue;
                         break;
                 }
             }
@@ -140,17 +140,17 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 switch (Type)
                 {
                     case LVNXGNumberType.UInt8:
-                        result = 255;
+                        result = byte.MaxValue;
                         break;
                     case LVNXGNumberType.UInt16:
-                        result = 65535;
+                        result = ushort.MaxValue;
                         break;
                     case LVNXGNumberType.UInt32:
-                        result = 4294967295;
+                        result = uint.MaxValue;
                         break;
                     case LVNXGNumberType.UInt64:
                     default:
-                        result = 18446744073709551615;
+                        result = ulong.MaxValue;
                         break;
                 }
                 Console.WriteLine(exception);

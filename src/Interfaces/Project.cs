@@ -130,7 +130,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     File.Exists(component.GetFilePath()))
                 {
                     //force the envoy to load and lock it so its SourceReferenceChanged event handlers will fire
-                    ILockedSourceFile target = await component.LoadAsync();
+                    await component.LoadAsync();
                 }
             }
             return true;
@@ -318,7 +318,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
             Process cProcess = Process.GetCurrentProcess();
             if (NativeMethods.IsIconic(cProcess.MainWindowHandle))
             {
-                NativeMethods.ShowWindowAsync(cProcess.MainWindowHandle, NativeMethods.SwRestore);
+                NativeMethods.ShowWindowAsync(cProcess.MainWindowHandle, NativeMethods.SW_RESTORE);
             }
             NativeMethods.SetForegroundWindow(cProcess.MainWindowHandle);
         }

@@ -124,7 +124,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                             break;
                         }
                         _projectItems.Add(envoy);
-                        var lockedCompModelTemp = await envoy.LoadAsync();
+                        await envoy.LoadAsync();
                         foreach (var childEnvoy in envoy.GetAssociatedComponentDefinition().GetChildElements().OfType<NationalInstruments.SourceModel.Envoys.Envoy>())
                         {
                             await UpdateProjectItemsHelper(childEnvoy);

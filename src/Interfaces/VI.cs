@@ -23,10 +23,6 @@ using System.Diagnostics;
 using System.Windows;
 using NationalInstruments.MocCommon.SourceModel;
 using NationalInstruments.Composition;
-using NationalInstruments.SourceModel.Envoys;
-using NationalInstruments.LVNXG.COMServer.Interfaces;
-using NationalInstruments.Core;
-using NationalInstruments.LVNXG.COMServer.ExternalCode;
 
 
 
@@ -622,9 +618,8 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         {
                             try
                             {
-                                var fRes = ExecuteVIAsync(_viDocument, inputs, breakonEntry).Result;
-                                var returnValue = new DataItemCollection(_host, _viDocument, true, ParameterCallDirection.Output, true);
-                                return returnValue;
+                                _ = ExecuteVIAsync(_viDocument, inputs, breakonEntry).Result;
+                                return new DataItemCollection(_host, _viDocument, true, ParameterCallDirection.Output, true);
                             }
                             finally
                             {
@@ -636,7 +631,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                     {
                         if (mutex != null)
                         {
-                            ((IDisposable)mutex).Dispose();
+                            mutex.Dispose();
                         }
                     }
 
@@ -655,7 +650,7 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
 
                         if (_scriptedVIDocument != null)
                         {
-                            var fRes = ExecuteVIAsync(_scriptedVIDocument, inputs, breakonEntry).Result;
+                            _ = ExecuteVIAsync(_scriptedVIDocument, inputs, breakonEntry).Result;
                             return new DataItemCollection(_host, _scriptedVIDocument, true, ParameterCallDirection.Output, true);
                         }
                     }

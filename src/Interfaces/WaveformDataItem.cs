@@ -179,9 +179,6 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                 Array.Resize(ref _fields, NumItems);
                 _names = new List<string> { "t0", "dt", "Y", "attributes" };
 
-                var isReadOnly = _isReadOnly;
-                var doc = _document;
-
                 //Update Fields
                 switch (DataItemTypeName)
                 {
@@ -190,183 +187,183 @@ namespace NationalInstruments.LVNXG.COMServer.Interfaces
                         {
                             var item = currentValue as AnalogWaveform<byte>;
 
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
-                            doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt8);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt8);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "UInt16AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<UInt16>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt16);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt16);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "UInt32AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<UInt32>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt32);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt32);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "UInt64AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<UInt64>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt64);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.UInt64);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "Int8AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<sbyte>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int8);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int8);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "Int16AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<Int16>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int16);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int16);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "Int32AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<Int32>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int32);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[2] = new ArrayDataItem(_host, _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int32);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "Int64AnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<Int64>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
-                                doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int64);
+                                _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Int64);
                             _fields[3] = new ArrayDataItem(_host,
-                                doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                                _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "ComplexDoubleAnalogWaveform":
                         {
                             var item = currentValue as ComplexWaveform<ComplexDouble>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc,
+                            _fields[2] = new ArrayDataItem(_host, _document,
                                 _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData()
+                                _isReadOnly, getCurrentValue, item.GetRawData()
                                 , NITypeKind.ComplexDouble);
-                            _fields[3] = new ArrayDataItem(_host, doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                            _fields[3] = new ArrayDataItem(_host, _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "ComplexSingleAnalogWaveform":
                         {
                             var item = currentValue as ComplexWaveform<ComplexSingle>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
-                            _fields[2] = new ArrayDataItem(_host, doc,
+                            _fields[2] = new ArrayDataItem(_host, _document,
                                 _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.ComplexSingle);
-                            _fields[3] = new ArrayDataItem(_host, doc,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.ComplexSingle);
+                            _fields[3] = new ArrayDataItem(_host, _document,
                                 _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "DoubleAnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<double>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
-                                doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Double);
+                                _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Double);
                             _fields[3] = new ArrayDataItem(_host,
-                                doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                                _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "SingleAnalogWaveform":
                         {
                             var item = currentValue as AnalogWaveform<Single>;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
-                                doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Single);
+                                _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, item.GetRawData(), NITypeKind.Single);
                             _fields[3] = new ArrayDataItem(_host,
-                                doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                                _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     case "DigitalWaveform":
                         {
                             var item = currentValue as DigitalWaveform;
-                            _fields[0] = new TimestampDataItem(_host, _names[0], isReadOnly,
+                            _fields[0] = new TimestampDataItem(_host, _names[0], _isReadOnly,
                                 item.PrecisionTiming.StartTime);
-                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, isReadOnly,
+                            _fields[1] = new NumberDataItem(_host, _names[1], NITypeKind.Double, _isReadOnly,
                                 item.PrecisionTiming.SampleInterval.TotalSeconds);
                             _fields[2] = new ArrayDataItem(_host,
-                                doc, _names[2], NITypeKind.Array,
-                                isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.UInt8);
+                                _document, _names[2], NITypeKind.Array,
+                                _isReadOnly, getCurrentValue, new byte[] { }, NITypeKind.UInt8);
                             _fields[3] = new ArrayDataItem(_host,
-                                doc, _names[3], NITypeKind.Array,
-                                isReadOnly, item.ExtendedProperties);
+                                _document, _names[3], NITypeKind.Array,
+                                _isReadOnly, item.ExtendedProperties);
                             break;
                         }
                     default:
